@@ -90,3 +90,33 @@ public interface IProd_Opm_PonClient : IDevice
     public Task<bool> SetOffsetAsync(int wavelength, bool isBrust, float offset, CancellationToken token = default);
     public Task<bool> WipeOffsetAsync(CancellationToken token = default);
 }
+
+public interface IProd_Opm_PonFactroy : IDevice
+{
+    public IProt_ProdOpm_Pon? PonFullProt { get; }
+    public Task<(string Model, string SN)?> GetVerAsync(CancellationToken token = default);
+    public Task<bool> SetNameAsync(string name, CancellationToken token = default);
+    public Task<bool> SetSnAsync(string sn, CancellationToken token = default);
+    public Task<bool> SetWavelengthAsync(int wavelength, bool isBrust, CancellationToken token = default);
+    public Task<bool> WipeHistoryAsync(CancellationToken token = default);
+    public Task<bool> WipeLinearAsync(CancellationToken token = default);
+    public Task<bool> WipeRatioAsync(CancellationToken token = default);
+    public Task<bool> EnterCalModeAsync(CancellationToken token = default);
+    public Task<bool> SaveCalAsync(CancellationToken token = default);
+    public Task<bool> ExitCalModeAsync(CancellationToken token = default);
+    public Task<bool> SetIsoAsync(int wavelength, CancellationToken token = default);
+    public Task<bool> SetLevelAsync(int level, CancellationToken token = default);
+    public Task<bool> SetLinearAsync(int point_1or2, float power, CancellationToken token = default);
+    public Task<bool> SetRatioAsync(float power, CancellationToken token = default);
+    public Task<bool> TurnVfl(bool isOpen, int freq, CancellationToken token = default);
+    public Task<bool> SetVflPower(float value, CancellationToken token = default);
+    public Task<float?> GetPowerAsync(int wavelength, bool isBrust, CancellationToken token = default);
+    public Task<bool> SetTime(CancellationToken token = default);
+    public Task<bool> SetBTName(string name, CancellationToken token = default);
+}
+public interface IProd_Otdr : IDevice
+{
+    public IProt_Otdr FullProt { get; }
+    public Task<bool> TestOtdr(int wavelength, int pluse, int range, int timeSec, OtdrResolution reso = OtdrResolution.Default, CancellationToken token = default);
+    public Task<bool> TestOtdr(int wavelength, int timeSec, OtdrResolution reso = OtdrResolution.Default, CancellationToken token = default);
+}

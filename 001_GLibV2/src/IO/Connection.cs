@@ -29,7 +29,7 @@ namespace GLibV2.IO
         /// <param name="token"></param>
         /// <param name="args"></param>
         /// <returns></returns>
-        public static async Task<object?> RunProtocalAsync(ConnParam connParam, Protocal p, VerifyParams? vp, CancellationToken token, params object[] args)
+        public static async Task<object?> RunProtocalAsync(ConnParam connParam, Protocal p, VerifyParams? vp = null, CancellationToken token = default, params object[] args)
         {
             var re = connParam switch
             {
@@ -533,6 +533,14 @@ namespace GLibV2.IO
             }
 
             return result is not null;
+        }
+
+        /// <summary>
+        /// 动态类型串连接协议——同步, 不验证参数
+        /// </summary>
+        public static bool TryRunProtocalSerialDynamic(SerialConnParam serialConnParam, Protocal p, out object? result, out Exception? ex, params object[] args)
+        {
+            return TryRunProtocalSerialDynamic(serialConnParam, p, null, out result, out ex, args);
         }
 
         /// <summary>
