@@ -11,8 +11,8 @@ public interface IProt
 public interface IProt_Att : IProt
 {
     public Protocal<bool> SetAtt { get; }
-    public Protocal<bool> SetWavelength { get; }
-    public Protocal<double?> GetAtt { get; }
+    public Protocal<bool>? SetWavelength { get; }
+    public Protocal<double?>? GetAtt { get; }
 }
 
 public interface IProt_Delay : IProt

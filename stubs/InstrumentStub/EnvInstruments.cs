@@ -1,0 +1,154 @@
+// Stand-ins for the environment instruments: attenuators, relay board, optical switches, power supply, reference meter.
+using System.Text;
+
+namespace InstrumentStub;
+
+/// <summary>2S02 attenuator: ATT wave,att.</summary>
+public sealed class Att2S02 : LineInstrument
+{
+    private int _wavelength;
+    private double _att;
+
+    protected override string? Answer(string cmd, string arg)
+    {
+        switch (cmd)
+        {
+            case "*IDN?": return "STAND-IN,2S02";
+            case "ATT":
+                var p = arg.Split(',');
+                var (wave, att) = (int.Parse(p[0]), D(p[1]));
+                if (att is < 0 or > 60) return Refused;
+                (_wavelength, _att) = (wave, att);
+                return "OK";
+            default: return Refused;
+        }
+    }
+}
+
+/// <summary>WG3020 / WG3019 attenuator: WAV, ATT, ATT?.</summary>
+public sealed class AttWG : LineInstrument
+{
+    private readonly string _model;
+    private int _wavelength = 1310;
+    private double _att;
+
+    public AttWG(string model) => _model = model;
+
+    protected override string? Answer(string cmd, string arg)
+    {
+        switch (cmd)
+        {
+            case "*IDN?": return "STAND-IN," + _model;
+            case "WAV": _wavelength = int.Parse(arg); return "OK";
+            case "ATT":
+                var att = D(arg);
+                if (att is < 0 or > 90) return Refused;
+                _att = att;
+                return "OK";
+            case "ATT?": return F(_att, "0.0");
+            default: return Refused;
+        }
+    }
+}
+
+/// <summary>Optical switch: SW n / CH n, and its query.</summary>
+public sealed class Switch : LineInstrument
+{
+    private readonly string _model, _cmd;
+    private readonly int _max;
+    private int _channel;
+
+    public Switch(string model, string cmd, int max) => (_model, _cmd, _max) = (model, cmd, max);
+
+    public int Sets { get; private set; }
+
+    protected override string? Answer(string cmd, string arg)
+    {
+        if (cmd == "*IDN?") return "STAND-IN," + _model;
+        if (cmd == _cmd + "?") return _channel.ToString();
+        if (cmd != _cmd) return Refused;
+        var channel = int.Parse(arg);
+        if (channel < 0 || channel > _max) return Refused;
+        _channel = channel;
+        Sets++;
+        return "OK";
+    }
+}
+
+/// <summary>LCUS 8-channel relay board: A0 ch 01/00 sum switches a relay (no answer); FF answers the states.</summary>
+public sealed class RelayLCUS : Instrument
+{
+    private readonly bool[] _on = new bool[8];
+
+    public override byte[] Feed(List<byte> buffer)
+    {
+        var replies = new StringBuilder();
+        while (buffer.Count > 0)
+        {
+            if (buffer[0] == 0xFF)
+            {
+                buffer.RemoveAt(0);
+                for (var i = 0; i < _on.Length; i++) replies.Append($"CH{i + 1}:{(_on[i] ? "ON" : "OFF")}\r\n");
+            }
+            else if (buffer[0] == 0xA0)
+            {
+                if (buffer.Count < 4) break;
+                var (ch, state, sum) = (buffer[1], buffer[2], buffer[3]);
+                buffer.RemoveRange(0, 4);
+                if (ch is >= 1 and <= 8 && state <= 1 && (byte)(0xA0 + ch + state) == sum) _on[ch - 1] = state == 1;
+            }
+            else buffer.RemoveAt(0);
+        }
+        return Encoding.ASCII.GetBytes(replies.ToString());
+    }
+}
+
+/// <summary>GW Instek GPD-X303S: *IDN?, REMOTE, LOCAL, IOUTn?, VOUTn?; an error message for what it doesn't take.</summary>
+public sealed class PowerSupplyGPD : LineInstrument
+{
+    private readonly double _current, _volt;
+
+    public PowerSupplyGPD(double current, double volt) => (_current, _volt) = (current, volt);
+
+    public bool Remote { get; private set; }
+
+    protected override string Eol => "\n";
+
+    protected override string Refused => "Undefined header";
+
+    protected override string? Answer(string cmd, string arg)
+    {
+        switch (cmd)
+        {
+            case "*IDN?": return "GW INSTEK,GPD-3303S,SN:STANDIN,V1.00";
+            case "REMOTE": Remote = true; return null;
+            case "LOCAL": Remote = false; return null;
+            case "IOUT1?" or "IOUT2?": return F(_current, "0.000") + "A";
+            case "VOUT1?" or "VOUT2?": return F(_volt, "0.000") + "V";
+            default: return Refused;
+        }
+    }
+}
+
+/// <summary>OLP-55 power meter: WAV, WAV?, MODE ABS, POW?.</summary>
+public sealed class MeterOLP55 : LineInstrument
+{
+    private readonly double _power;
+    private int _wavelength = 1310;
+    private string _mode = "REL";
+
+    public MeterOLP55(double power) => _power = power;
+
+    protected override string? Answer(string cmd, string arg)
+    {
+        switch (cmd)
+        {
+            case "*IDN?": return "VIAVI,OLP-55,STAND-IN";
+            case "WAV": _wavelength = int.Parse(arg); return "OK";
+            case "WAV?": return _wavelength.ToString();
+            case "MODE" when arg is "ABS" or "REL": _mode = arg; return "OK";
+            case "POW?": return _mode == "ABS" ? F(_power, "0.00") : Refused;
+            default: return Refused;
+        }
+    }
+}
