@@ -152,3 +152,46 @@ public sealed class MeterOLP55 : LineInstrument
         }
     }
 }
+
+/// <summary>
+/// Yokogawa AQ2200 frame (SCPI): attenuator modules by slot (:INPut), sensor modules by slot and channel
+/// (:SENSe, :INITiate, :FETCh). A command it doesn't take gets no answer.
+/// </summary>
+public sealed class FrameAQ2200 : LineInstrument
+{
+    private readonly double _power;
+    private readonly Dictionary<string, string> _settings = new();
+
+    public FrameAQ2200(double power) => _power = power;
+
+    protected override string Eol => "\n";
+
+    protected override string? Refused => null;
+
+    protected override string? Answer(string cmd, string arg)
+    {
+        if (cmd == "*IDN?") return "YOKOGAWA,AQ2211,STANDIN,1.00";
+        var m = System.Text.RegularExpressions.Regex.Match(cmd.ToUpperInvariant(),
+            @"^:(INPUT|SENSE|INITIATE|FETCH)(\d+)(?::CHANNEL(\d+))?:(ATTENUATION|WAVELENGTH|POWER:WAVELENGTH|CONTINUOUS|POWER)(\?)?$");
+        if (!m.Success) return null;
+        var (head, place, item) = (m.Groups[1].Value, m.Groups[2].Value + "/" + m.Groups[3].Value, m.Groups[4].Value);
+        var key = $"{(head == "INPUT" ? "ATT" : "SENSOR")}{place}:{item}";
+        if (!m.Groups[5].Success)
+        {
+            if (head is not ("INPUT" or "SENSE" or "INITIATE") || arg.Length == 0) return null;
+            _settings[key] = item switch
+            {
+                "ATTENUATION" => F(D(arg), "0.000"),
+                "CONTINUOUS" => arg is "ON" or "1" ? "1" : "0",
+                _ => F(D(arg.ToUpperInvariant().Replace("NM", "")) * 1e-9, "0.00000000E+000"),
+            };
+            return null;
+        }
+        if (head == "FETCH")
+        {
+            return _settings.GetValueOrDefault($"SENSOR{place}:CONTINUOUS") == "1" ? F(_power, "+0.00000E+000;-0.00000E+000") : "+9.91000E+037";
+        }
+        var value = _settings.GetValueOrDefault(key, item == "CONTINUOUS" ? "0" : "0.0");
+        return item == "ATTENUATION" ? F(D(value), "+0.00000E+000;-0.00000E+000") : value;
+    }
+}

@@ -73,6 +73,7 @@ public abstract class Instrument
             "wg3034" => new Switch("WG3034", "CH", 24),
             "gpdx303s" => new PowerSupplyGPD(Level(0, 0.5), Level(1, 5)),
             "olp55" => new MeterOLP55(Level(0, -10)),
+            "aq2200" => new FrameAQ2200(Level(0, -10)),
             _ => throw new ArgumentException($"unknown instrument {name}; known: {string.Join(' ', Names)}"),
         };
     }
@@ -90,7 +91,7 @@ public abstract class LineInstrument : Instrument
 {
     protected virtual string Eol => "\r\n";
 
-    protected virtual string Refused => "ERR";
+    protected virtual string? Refused => "ERR";
 
     public override byte[] Feed(List<byte> buffer)
     {

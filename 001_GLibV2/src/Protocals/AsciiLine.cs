@@ -75,6 +75,14 @@ internal static class AsciiLine
     }
 
     /// <summary>
+    /// 只发送一行指令(设备不应答)
+    /// </summary>
+    public static Protocal<bool> Send(string name, Func<object[], string> build, string eol = "\r\n")
+    {
+        return new Protocal<bool>(name, Order(build, eol), Timeout);
+    }
+
+    /// <summary>
     /// 设置指令, 设备应答 OK 为成功
     /// </summary>
     public static Protocal<bool> Set(string name, Func<object[], string> build)

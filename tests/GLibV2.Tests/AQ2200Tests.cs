@@ -1,0 +1,58 @@
+using System.Net;
+using System.Net.Sockets;
+using GLibV2.Device;
+using GLibV2.IO;
+using InstrumentStub;
+using Xunit;
+
+namespace GLibV2.Tests;
+
+public class AQ2200Tests
+{
+    private static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    private static TcpConnParam StartFrame(double power)
+    {
+        var port = FreePort();
+        Task.Factory.StartNew(() => Stub.Serve(() => Instrument.Create("aq2200", new[] { power }), port.ToString()), TaskCreationOptions.LongRunning);
+        for (var i = 0; i < 100; i++)
+        {
+            try { using var probe = new TcpClient("127.0.0.1", port); break; }
+            catch (SocketException) { Thread.Sleep(20); }
+        }
+        return new TcpConnParam("127.0.0.1", port);
+    }
+
+    [Fact]
+    public async Task Att_SetThenReadBackOnSlot1_AndSlot10Refused()
+    {
+        var att = new Env_Att_AQ2200();
+        Assert.True(await att.SetConnParam(StartFrame(0)));
+        Assert.True(await att.SetAttAsync(1550, 15.25, default, 1));
+        Assert.Equal(15.25, await att.GetAttValue(default, 1));
+        await Assert.ThrowsAsync<ArgumentOutOfRangeException>(() => att.SetAttAsync(1550, 3.0, default, 10));
+    }
+
+    [Fact]
+    public async Task Std_PowerAtAWavelength()
+    {
+        var std = new Env_Std_AQ2200();
+        Assert.True(await std.SetConnParam(StartFrame(-7.5)));
+        Assert.Equal(-7.5f, await std.GetPowerAsync(1310, default, 2, 1));
+    }
+
+    [Fact]
+    public async Task SetConnParam_FalseWhereNothingListens()
+    {
+        var std = new Env_Std_AQ2200();
+        Assert.False(await std.SetConnParam(new TcpConnParam("127.0.0.1", FreePort())));
+        Assert.Null(std.Param);
+    }
+}
