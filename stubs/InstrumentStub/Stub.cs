@@ -74,6 +74,9 @@ public abstract class Instrument
             "gpdx303s" => new PowerSupplyGPD(Level(0, 0.5), Level(1, 5)),
             "olp55" => new MeterOLP55(Level(0, -10)),
             "aq2200" => new FrameAQ2200(Level(0, -10)),
+            "basic-gen" => new MeterBasic("OPM-GEN", Level(0, -10), true),
+            "basic-1000" => new MeterBasic("BASIC-1000", Level(0, -10), false),
+            "basic-1000mini" => new MeterBasic("BASIC-1000MINI", Level(0, -10), false),
             _ => throw new ArgumentException($"unknown instrument {name}; known: {string.Join(' ', Names)}"),
         };
     }

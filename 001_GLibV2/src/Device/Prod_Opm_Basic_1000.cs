@@ -1,11 +1,8 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using GLibV2.Interface;
 using GLibV2.IO;
-using GLibV2.Model;
 using GLibV2.Protocals;
-using static GLibV2.Protocals.PublicProts1000;
 
 #nullable disable
 
@@ -179,6 +176,41 @@ namespace GLibV2.Device
             if (!CheckNotNull)
                 return Task.FromException<bool>(new ArgumentNullException(null, nameof(CheckNotNull)));
             return Connection.RunProtocalGenAsync<bool>(Param, ((Prot_ProdBasic_1000)FullProt).ExitRatioMode, null, token);
+        }
+
+        public Task<bool> WipeHistoryAsync(CancellationToken token = default)
+        {
+            return Task.FromResult(false);
+        }
+
+        public Task<bool> TurnVflAsync(bool isOpen, int freq, CancellationToken token = default)
+        {
+            return Task.FromResult(false);
+        }
+
+        public Task<bool> SetVflPowerAsync(float value, CancellationToken token = default)
+        {
+            return Task.FromResult(false);
+        }
+
+        public Task<bool> SetTimeAsync(CancellationToken token = default)
+        {
+            return Task.FromResult(false);
+        }
+
+        public Task<bool> SetBTNameAsync(string name, CancellationToken token = default)
+        {
+            return Task.FromResult(false);
+        }
+
+        public Task<bool> SetExtraWavelengthAsync(int extraWave, bool isInsert, CancellationToken token = default)
+        {
+            return Task.FromResult(false);
+        }
+
+        public Task<int[]> GetExtraWavelengthsAsync(CancellationToken token = default)
+        {
+            return Task.FromResult(Array.Empty<int>());
         }
 
         public Protocals.IProt_ProdOpm_Basic FullProt { get; }

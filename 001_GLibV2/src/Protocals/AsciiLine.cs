@@ -93,7 +93,7 @@ internal static class AsciiLine
     /// <summary>
     /// 设备识别, 应答含 model 时返回应答, 否则为 null
     /// </summary>
-    public static Protocal Idn(string model, string cmd = "*IDN?", string eol = "\r\n")
+    public static Protocal Idn(string model = "", string cmd = "*IDN?", string eol = "\r\n")
     {
         var reply = Reply<string>("Idn", l => l[0].Contains(model) ? l[0] : null);
         return new IdnProtocal(Order(_ => cmd, eol),
