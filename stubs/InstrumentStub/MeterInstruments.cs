@@ -12,7 +12,7 @@ public sealed class MeterBasic : LineInstrument
 
     private readonly double _power;
     private readonly bool _full;
-    private string _name, _sn = "SN0001", _btName = "";
+    private string _name, _sn = "SN0001";
     private int _wavelength = 1310, _level, _vflFreq;
     private int? _iso;
     private bool _ratioMode, _calMode, _vflOn;
@@ -24,8 +24,12 @@ public sealed class MeterBasic : LineInstrument
 
     public MeterBasic(string model, double power, bool full) => (_name, _power, _full) = (model, power, full);
 
+    public string BTName { get; private set; } = "";
+
     /// <summary>The linear calibration points saved by CAL:SAVE.</summary>
     public Dictionary<(int Level, int Point), double> SavedLinear { get; } = new();
+
+    public string? Handle(string cmd, string arg) => Answer(cmd, arg);
 
     protected override string? Answer(string cmd, string arg)
     {
@@ -70,7 +74,7 @@ public sealed class MeterBasic : LineInstrument
                 return "OK";
             case "VFL:POWER" when _vflOn: _vflPower = D(arg); return "OK";
             case "VFL:CAL" when _vflOn: _vflCal = D(arg); return "OK";
-            case "BT:NAME" when arg.Length > 0: _btName = arg; return "OK";
+            case "BT:NAME" when arg.Length > 0: BTName = arg; return "OK";
             case "EXWAV:ADD": return _extra.Add(int.Parse(arg)) ? "OK" : Refused;
             case "EXWAV:DEL": return _extra.Remove(int.Parse(arg)) ? "OK" : Refused;
             case "EXWAV?": return string.Join(',', _extra);

@@ -77,6 +77,9 @@ public abstract class Instrument
             "basic-gen" => new MeterBasic("OPM-GEN", Level(0, -10), true),
             "basic-1000" => new MeterBasic("BASIC-1000", Level(0, -10), false),
             "basic-1000mini" => new MeterBasic("BASIC-1000MINI", Level(0, -10), false),
+            "pon-gen" => new MeterPon("PON-GEN", Level(0, -10), levels.Skip(1).ToArray()),
+            "pon-hex" => new PonFrames(new MeterPon("PON-2G10", Level(0, -10), levels.Skip(1).ToArray()), false),
+            "pon-3g10" => new PonFrames(new MeterPon("PON-3G10", Level(0, -10), levels.Skip(1).ToArray()), true),
             _ => throw new ArgumentException($"unknown instrument {name}; known: {string.Join(' ', Names)}"),
         };
     }

@@ -210,6 +210,6 @@ public class Prod_Opm_Pon_Gen : IProd_Opm_PonClient, IProd_Opm_PonFactroy
     public virtual Task<bool> SetBTName(string name, CancellationToken token = default)
     {
         Check(nameof(SetBTName));
-        return Connection.RunProtocalGenAsync<bool>(Param!, PonFullProt!.SetTime, null, token, name);
+        return Connection.RunProtocalGenAsync<bool>(Param!, PonFullProt!.SetBTName, null, token, name);
     }
 }
