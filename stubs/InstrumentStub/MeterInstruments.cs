@@ -82,3 +82,34 @@ public sealed class MeterBasic : LineInstrument
         }
     }
 }
+
+/// <summary>
+/// The OTDR: OTDR:START clears the parameters, the OTDR:* settings keep them, and OTDR:TEST answers DONE once the
+/// averaging time has passed, or ERR at once while a parameter is unset.
+/// </summary>
+public sealed class Otdr : LineInstrument
+{
+    private static readonly string[] Needed = { "OTDR:WAV", "OTDR:PULSE", "OTDR:RANGE", "OTDR:AVG", "OTDR:RES" };
+
+    private readonly Dictionary<string, string> _parameters = new();
+    private bool _started;
+
+    protected override string? Answer(string cmd, string arg)
+    {
+        switch (cmd)
+        {
+            case "*IDN?": return "STAND-IN,OTDR-1000MINI";
+            case "OTDR:START": _parameters.Clear(); _started = true; return "OK";
+            case "OTDR:WAV" or "OTDR:PULSE" or "OTDR:RANGE" when _started && int.Parse(arg) > 0:
+            case "OTDR:AVG" when _started && int.Parse(arg) is >= 1 and <= 180:
+            case "OTDR:RES" when _started && arg is "DEFAULT" or "HIGH" or "LOW":
+                _parameters[cmd] = arg;
+                return "OK";
+            case "OTDR:TEST":
+                if (!Needed.All(_parameters.ContainsKey)) return Refused;
+                Thread.Sleep(TimeSpan.FromSeconds(int.Parse(_parameters["OTDR:AVG"])));
+                return "DONE";
+            default: return Refused;
+        }
+    }
+}

@@ -79,6 +79,7 @@ public abstract class Instrument
             "basic-1000mini" => new MeterBasic("BASIC-1000MINI", Level(0, -10), false),
             "pon-gen" => new MeterPon("PON-GEN", Level(0, -10), levels.Skip(1).ToArray()),
             "pon-hex" => new PonFrames(new MeterPon("PON-2G10", Level(0, -10), levels.Skip(1).ToArray()), false),
+            "otdr" => new Otdr(),
             "pon-3g10" => new PonFrames(new MeterPon("PON-3G10", Level(0, -10), levels.Skip(1).ToArray()), true),
             _ => throw new ArgumentException($"unknown instrument {name}; known: {string.Join(' ', Names)}"),
         };

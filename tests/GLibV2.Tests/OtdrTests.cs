@@ -1,0 +1,28 @@
+using GLibV2.Device;
+using GLibV2.IO;
+using Xunit;
+
+namespace GLibV2.Tests;
+
+public class OtdrTests
+{
+    [Fact]
+    public async Task TestOtdr_EveryParameterThenDefaults()
+    {
+        using var port = new StubPort("otdr");
+        var otdr = new Prod_Otdr_1000Mini();
+        Assert.True(await otdr.SetConnParam(port.Param));
+        Assert.True(await Connection.RunProtocalGenAsync<bool>(otdr.Param!, otdr.FullProt.StartOtdr, null, default));
+        Assert.False(await Connection.RunProtocalGenAsync<bool>(otdr.Param!, otdr.FullProt.TestOtdr, null, default));
+        var started = DateTime.Now;
+        Assert.True(await otdr.TestOtdr(1550, 1000, 2000, 1, GLibV2.Protocals.OtdrResolution.High));
+        Assert.True(DateTime.Now - started >= TimeSpan.FromSeconds(1));
+        Assert.True(await otdr.TestOtdr(1310, 1));
+    }
+
+    [Fact]
+    public async Task CallBeforeSetConnParam_Throws()
+    {
+        await Assert.ThrowsAsync<ArgumentNullException>(() => new Prod_Otdr_1000Mini().TestOtdr(1550, 1));
+    }
+}
