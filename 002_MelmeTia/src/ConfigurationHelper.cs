@@ -25,14 +25,14 @@ namespace MelmeTia
                 default:
                     throw new ArgumentException();
             }
-            ConfigurationManager.AppSettings.Add(key, value);
+            ChangeSettings(s => s.Add(key, value));
         }
         
         public static Boolean DeleteSetting(string key)
         {
             if (ConfigurationManager.AppSettings.AllKeys.Contains(key))
             {
-                ConfigurationManager.AppSettings.Remove(key);
+                ChangeSettings(s => s.Remove(key));
                 return true;
             }
             else
@@ -47,7 +47,18 @@ namespace MelmeTia
                 return;
             }
 
-            ConfigurationManager.AppSettings.Set(key, value);
+            ChangeSettings(s => s[key].Value = value);
+        }
+
+        /// <summary>
+        /// AppSettings is read-only at run time: change the application's configuration file and reload the section
+        /// </summary>
+        private static void ChangeSettings(Action<KeyValueConfigurationCollection> change)
+        {
+            var config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+            change(config.AppSettings.Settings);
+            config.Save(ConfigurationSaveMode.Modified);
+            ConfigurationManager.RefreshSection("appSettings");
         }
 
         public static object GetSetting(string key)

@@ -8,7 +8,7 @@ namespace MelmeTia
 {
     public class JsonHelper
     {
-        static readonly String catlogPath = $"{Environment.CurrentDirectory}\\Configurations";
+        static readonly String catlogPath = Path.Combine(Environment.CurrentDirectory, "Configurations");
 
         public static void SerializeToJson<T>(T dic, String filename="", params JsonConverter[] converters)
         {
@@ -24,7 +24,7 @@ namespace MelmeTia
             }
 
             String saveFileName = Regex.Match(filename, pattern).Value;
-            String fullFilename = $"{catlogPath}\\{saveFileName}";
+            String fullFilename = Path.Combine(catlogPath, saveFileName);
 
             while (true)
             {
@@ -56,7 +56,7 @@ namespace MelmeTia
             if (!Directory.Exists(catlogPath))
                 Directory.CreateDirectory(catlogPath);
 
-            String fullFilename = $"{catlogPath}\\{fileName}";
+            String fullFilename = Path.Combine(catlogPath, fileName);
             if (!File.Exists(fullFilename))
                 throw new FileNotFoundException(filename);
             using (StreamReader sr = new StreamReader(fullFilename))

@@ -3,13 +3,14 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
 using System.Reflection;
+using System.IO;
 
 namespace MelmeTia
 {
     public class XmlHelper
     {
         public static void CreateXML<T>(T[] tArray) where T:BaseLinqXml {
-            String filePath = $"{Environment.CurrentDirectory}\\Configurations\\{typeof(T).Name}.xml";
+            String filePath = Path.Combine(Environment.CurrentDirectory, "Configurations", $"{typeof(T).Name}.xml");
             FieldInfo[] fieldArr = typeof(T).GetFields();
             PropertyInfo[] propertyArr = typeof(T).GetProperties();
 
@@ -42,7 +43,7 @@ namespace MelmeTia
 
         public static T[] ReadXML<T>() where T:BaseLinqXml
         {
-            String filePath = $"{Environment.CurrentDirectory}\\Configurations\\{typeof(T).Name}.xml";
+            String filePath = Path.Combine(Environment.CurrentDirectory, "Configurations", $"{typeof(T).Name}.xml");
 
 
             XElement xele = XElement.Load(filePath);
@@ -138,7 +139,7 @@ namespace MelmeTia
 
         public static void Create<T>(IEnumerable<T> tArray)
         {
-            string filePath = $"{Environment.CurrentDirectory}\\Configurations\\tArray.xml";
+            string filePath = Path.Combine(Environment.CurrentDirectory, "Configurations", "tArray.xml");
             FieldInfo[] fieldArr = typeof(T).GetFields();
             PropertyInfo[] propertyArr = typeof(T).GetProperties();
 
@@ -173,7 +174,7 @@ namespace MelmeTia
         {
             LinqXmlFactory fac = new LinqXmlFactory();
 
-            string filePath = $"{Environment.CurrentDirectory}\\Configurations\\{filename}.xml";
+            string filePath = Path.Combine(Environment.CurrentDirectory, "Configurations", $"{filename}.xml");
 
             XElement xele = XElement.Load(filePath);
             var resultAry = new List<T>();

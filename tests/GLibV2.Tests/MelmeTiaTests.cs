@@ -1,0 +1,82 @@
+using System.Xml.Linq;
+using MelmeTia;
+using Xunit;
+
+namespace GLibV2.Tests;
+
+public class MelmeTiaTests
+{
+    public class Fiber : XmlHelper.BaseLinqXml
+    {
+        public string Name = "";
+        public double Loss { get; set; }
+        public Fiber() { }
+        public Fiber(XElement xele) : base(xele) { }
+    }
+
+    public record Port(string Name, int Baud);
+
+    [Fact]
+    public void Setting_AddedReadTypedChangedDeleted_OtherPrefixRefused()
+    {
+        ConfigurationHelper.AddSetting("Enable_Test", "true");
+        ConfigurationHelper.AddSetting("Param_Port", "/dev/ttyUSB0");
+        ConfigurationHelper.AddSetting("Enable_Other", "yes");
+        Assert.Equal(true, ConfigurationHelper.GetSetting("Enable_Test"));
+        Assert.Equal(false, ConfigurationHelper.GetSetting("Enable_Other"));
+        Assert.Equal("/dev/ttyUSB0", ConfigurationHelper.GetSetting("Param_Port"));
+        ConfigurationHelper.SetSetting("Param_Port", "/dev/ttyUSB1");
+        Assert.Equal("/dev/ttyUSB1", ConfigurationHelper.GetSetting("Param_Port"));
+        Assert.True(ConfigurationHelper.DeleteSetting("Param_Port"));
+        Assert.False(ConfigurationHelper.DeleteSetting("Param_Port"));
+        Assert.Throws<ArgumentException>(() => ConfigurationHelper.GetSetting("Param_Port"));
+        Assert.Throws<ArgumentException>(() => ConfigurationHelper.AddSetting("List_Ports", "a,b"));
+        ConfigurationHelper.DeleteSetting("Enable_Test");
+        ConfigurationHelper.DeleteSetting("Enable_Other");
+    }
+
+    [Fact]
+    public void GetConnection_OfANameAndOfAMissingName()
+    {
+        Assert.Equal("Data Source=results.db", ConfigurationHelper.GetConnection("Results"));
+        Assert.Equal(string.Empty, ConfigurationHelper.GetConnection("Missing"));
+    }
+
+    private static string InConfigurations(string file)
+    {
+        var path = Path.Combine(Environment.CurrentDirectory, "Configurations", file);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.Delete(path);
+        return path;
+    }
+
+    [Fact]
+    public void Json_RoundTripInConfigurations_MissingFileThrows()
+    {
+        var path = InConfigurations("readings.json");
+        JsonHelper.SerializeToJson(new Dictionary<string, float> { ["1310"] = -10.5f }, "readings");
+        Assert.True(File.Exists(path));
+        Assert.Equal(-10.5f, JsonHelper.DeserializeFromJson<Dictionary<string, float>>("readings.json")["1310"]);
+        Assert.Throws<FileNotFoundException>(() => JsonHelper.DeserializeFromJson<Dictionary<string, float>>("nothing"));
+    }
+
+    [Fact]
+    public void Xml_CreateReadOfBaseLinqXml_AndOtherElementRefused()
+    {
+        var path = InConfigurations("Fiber.xml");
+        XmlHelper.CreateXML(new[] { new Fiber { Name = "A", Loss = 0.35 }, new Fiber { Name = "B", Loss = 0.2 } });
+        Assert.True(File.Exists(path));
+        var read = XmlHelper.ReadXML<Fiber>().OrderBy(f => f.Name).ToArray();
+        Assert.Equal(new[] { ("A", 0.35), ("B", 0.2) }, read.Select(f => (f.Name, f.Loss)));
+        Assert.Throws<ArgumentException>(() => new Fiber(new XElement("Other")));
+    }
+
+    [Fact]
+    public void Xml_CreateReadThroughLinqXmlFactory()
+    {
+        var path = InConfigurations("tArray.xml");
+        XmlHelper.Create(new[] { new Port("/dev/ttyS0", 9600), new Port("/dev/ttyS1", 115200) });
+        Assert.True(File.Exists(path));
+        Assert.Equal(new[] { new Port("/dev/ttyS0", 9600), new Port("/dev/ttyS1", 115200) }, XmlHelper.Read<Port>("tArray").OrderBy(p => p.Baud));
+    }
+}
