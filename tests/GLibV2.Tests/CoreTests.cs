@@ -17,18 +17,12 @@ public class CoreTests
         Assert.False(attr.VerifyParams(1, "a"));
     }
 
-    private sealed class PartProt : IProt_ProdCalEx
-    {
-        public Protocal Idn { get; } = new("Idn", (out byte[]? o, out Exception? e, VerifyParams? vp, object[] a) => { o = new byte[] { 1 }; e = null; return true; },
-            (byte[] d, out object? r, out AnalysisException? e) => { r = d; e = null; return true; }, TimeSpan.FromSeconds(1));
-        public Protocal<float[]?>? GetAllPower_Adc_Channel => null;
-    }
-
     [Fact]
     public void IsDisable_MemberGivenOrLeftOut()
     {
-        var prot = new PartProt();
-        Assert.False(ProtocalEx.IsDisable(prot, "IdnAsync"));
-        Assert.True(ProtocalEx.IsDisable(prot, "GetAllPower_Adc_ChannelAsync"));
+        Assert.False(ProtocalEx.IsDisable(new Prot_ProdPon_Gen(), "GetHistoryCountAsync"));
+        Assert.False(ProtocalEx.IsDisable(new Prot_ProdPon_Gen(), "TurnVfl"));
+        Assert.True(ProtocalEx.IsDisable(new Prot_ProdPon_Gen(), "GetThresholdSetAsync"));
+        Assert.True(ProtocalEx.IsDisable(new Prot_ProdBasic_1000(), "GetVerAsync"));
     }
 }

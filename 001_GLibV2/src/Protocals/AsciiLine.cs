@@ -13,9 +13,9 @@ internal static class AsciiLine
     public static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
     /// <summary>
-    /// 验证参数后由参数生成一行指令
+    /// 验证参数后由参数生成指令; 参数不合要求时 build 抛出异常
     /// </summary>
-    public static TryGenerateOrderDynamic Order(Func<object[], string> build, string eol = "\r\n")
+    public static TryGenerateOrderDynamic Order(Func<object[], byte[]> build)
     {
         return (out byte[]? order, out Exception? ex, VerifyParams? vp, object[] args) =>
         {
@@ -27,7 +27,7 @@ internal static class AsciiLine
             }
             try
             {
-                order = Encoding.ASCII.GetBytes(build(args) + eol);
+                order = build(args);
                 ex = null;
                 return true;
             }
@@ -40,22 +40,31 @@ internal static class AsciiLine
     }
 
     /// <summary>
-    /// 收到 lines 行应答后解析
+    /// 验证参数后由参数生成一行指令
     /// </summary>
-    public static TryAnalysisGen<T> Reply<T>(string name, Func<string[], T?> parse, int lines = 1)
+    public static TryGenerateOrderDynamic Order(Func<object[], string> build, string eol = "\r\n")
+    {
+        return Order(args => Encoding.ASCII.GetBytes(build(args) + eol));
+    }
+
+    /// <summary>
+    /// 收到一行应答后解析
+    /// </summary>
+    public static TryAnalysisGen<T> Reply<T>(string name, Func<string, T?> parse)
     {
         return (byte[] data, out T? result, out AnalysisException? ex) =>
         {
             result = default;
             ex = null;
             var text = Encoding.ASCII.GetString(data);
-            if (text.Count(c => c == '\n') < lines)
+            var end = text.IndexOf('\n');
+            if (end < 0)
             {
                 return false;
             }
             try
             {
-                result = parse(text.Split('\n')[..lines].Select(l => l.Trim()).ToArray());
+                result = parse(text[..end].Trim());
                 return true;
             }
             catch (Exception e)
@@ -71,7 +80,7 @@ internal static class AsciiLine
     /// </summary>
     public static Protocal<T> Ask<T>(string name, Func<object[], string> build, Func<string, T?> parse, string eol = "\r\n")
     {
-        return new Protocal<T>(name, Order(build, eol), Reply(name, l => parse(l[0])), Timeout);
+        return new Protocal<T>(name, Order(build, eol), Reply(name, parse), Timeout);
     }
 
     /// <summary>
@@ -95,14 +104,20 @@ internal static class AsciiLine
     /// </summary>
     public static Protocal Idn(string model = "", string cmd = "*IDN?", string eol = "\r\n")
     {
-        var reply = Reply<string>("Idn", l => l[0].Contains(model) ? l[0] : null);
-        return new IdnProtocal(Order(_ => cmd, eol),
-            (byte[] data, out object? result, out AnalysisException? ex) =>
-            {
-                var done = reply(data, out var r, out ex);
-                result = r;
-                return done;
-            }, Timeout);
+        return Idn(Order(_ => cmd, eol), Reply<string>("Idn", l => l.Contains(model) ? l : null));
+    }
+
+    /// <summary>
+    /// 设备识别, 返回解析出的应答
+    /// </summary>
+    public static Protocal Idn<T>(TryGenerateOrderDynamic order, TryAnalysisGen<T> reply)
+    {
+        return new IdnProtocal(order, (byte[] data, out object? result, out AnalysisException? ex) =>
+        {
+            var done = reply(data, out var r, out ex);
+            result = r;
+            return done;
+        }, Timeout);
     }
 
     public static double ParseDouble(string s, string unit = "")

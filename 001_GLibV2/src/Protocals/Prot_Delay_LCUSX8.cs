@@ -11,41 +11,26 @@ public class Prot_Delay_LCUSX8 : IProt_Delay
 {
     public const int ChannelCount = 8;
 
-    public Protocal Idn { get; } = new IdnProtocal(
-        (out byte[]? order, out Exception? ex, VerifyParams? vp, object[] args) =>
-        {
-            order = new byte[] { 0xFF };
-            ex = null;
-            return true;
-        },
-        (byte[] data, out object? result, out AnalysisException? ex) =>
+    public Protocal Idn { get; } = AsciiLine.Idn(AsciiLine.Order(_ => new byte[] { 0xFF }),
+        (byte[] data, out string? result, out AnalysisException? ex) =>
         {
             var text = Encoding.ASCII.GetString(data);
             result = text.Count(c => c == '\n') >= ChannelCount ? text.Trim() : null;
             ex = null;
             return result != null;
-        }, AsciiLine.Timeout);
+        });
 
     /// <summary>
     /// args: 通道(1-8), 是否开
     /// </summary>
-    public Protocal<bool> SetDelay { get; } = new(nameof(SetDelay),
-        (out byte[]? order, out Exception? ex, VerifyParams? vp, object[] args) =>
+    public Protocal<bool> SetDelay { get; } = new(nameof(SetDelay), AsciiLine.Order(args =>
+    {
+        if (args.Length != 2 || args[0] is not int channel || channel is < 1 or > ChannelCount || args[1] is not bool on)
         {
-            order = null;
-            if (vp != null && !vp(out var vex, args))
-            {
-                ex = vex;
-                return false;
-            }
-            if (args.Length != 2 || args[0] is not int channel || channel is < 1 or > ChannelCount || args[1] is not bool on)
-            {
-                ex = new ArgumentOutOfRangeException(nameof(args), "args[0] is channel: from 1 to 8, args[1] is bool");
-                return false;
-            }
-            order = new byte[] { 0xA0, (byte)channel, (byte)(on ? 1 : 0), 0 };
-            order[3] = (byte)(order[0] + order[1] + order[2]);
-            ex = null;
-            return true;
-        }, AsciiLine.Timeout);
+            throw new ArgumentOutOfRangeException(nameof(args), "args[0] is channel: from 1 to 8, args[1] is bool");
+        }
+        var order = new byte[] { 0xA0, (byte)channel, (byte)(on ? 1 : 0), 0 };
+        order[3] = (byte)(order[0] + order[1] + order[2]);
+        return order;
+    }), AsciiLine.Timeout);
 }

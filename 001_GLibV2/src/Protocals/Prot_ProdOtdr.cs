@@ -28,5 +28,5 @@ public class Prot_ProdOtdr : IProt_Otdr
 
     public Protocal<bool> SetResolution { get; } = Set(nameof(SetResolution), a => $"OTDR:RES {((OtdrResolution)a[0]).ToString().ToUpperInvariant()}");
 
-    public Protocal<bool> TestOtdr { get; } = new(nameof(TestOtdr), Order(_ => "OTDR:TEST"), Reply(nameof(TestOtdr), l => l[0] == "DONE"), MaxAvgTime + AsciiLine.Timeout);
+    public Protocal<bool> TestOtdr { get; } = new(nameof(TestOtdr), Order(_ => "OTDR:TEST"), Reply(nameof(TestOtdr), l => l == "DONE"), MaxAvgTime + AsciiLine.Timeout);
 }

@@ -23,13 +23,7 @@ public class Prot_ProdPon_Hex : IProt_ProdOpm_Pon, IProt_ProdCalEx
 
     public Prot_ProdPon_Hex()
     {
-        var idn = Reply<string>(0x01, "Idn", p => Encoding.ASCII.GetString(p));
-        Idn = new IdnProtocal(Order(0x01, _ => Array.Empty<byte>()), (byte[] data, out object? result, out AnalysisException? ex) =>
-        {
-            var done = idn(data, out var s, out ex);
-            result = s;
-            return done;
-        }, Timeout);
+        Idn = AsciiLine.Idn(Order(0x01, _ => Array.Empty<byte>()), Reply(0x01, "Idn", p => Encoding.ASCII.GetString(p)));
         GetVer = Ask<(string Model, string SN)?>(nameof(GetVer), 0x02, _ => Array.Empty<byte>(),
             p => Encoding.ASCII.GetString(p).Split(',') is [var model, var sn] ? (model, sn) : null);
         SetName = Set(nameof(SetName), 0x03, a => Text(a[0]));
@@ -146,26 +140,7 @@ public class Prot_ProdPon_Hex : IProt_ProdOpm_Pon, IProt_ProdCalEx
 
     private TryGenerateOrderDynamic Order(byte cmd, Func<object[], byte[]> payload)
     {
-        return (out byte[]? order, out Exception? ex, VerifyParams? vp, object[] args) =>
-        {
-            order = null;
-            if (vp != null && !vp(out var vex, args))
-            {
-                ex = vex ?? new ArgumentException(null, nameof(args));
-                return false;
-            }
-            try
-            {
-                order = Encode(Frame(cmd, payload(args)));
-                ex = null;
-                return true;
-            }
-            catch (Exception e)
-            {
-                ex = e;
-                return false;
-            }
-        };
+        return AsciiLine.Order(args => Encode(Frame(cmd, payload(args))));
     }
 
     private TryAnalysisGen<T> Reply<T>(byte cmd, string name, Func<byte[], T?> parse)
