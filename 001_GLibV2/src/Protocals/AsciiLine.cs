@@ -4,7 +4,7 @@ using System.Text;
 namespace GLibV2.Protocals;
 
 /// <summary>
-/// 文本行协议的公共部分: 指令为一行文本, 应答为一行文本
+/// 协议的公共部分: 验证参数并生成指令, 解析一行文本应答, 设备识别
 /// </summary>
 internal static class AsciiLine
 {
