@@ -24,12 +24,14 @@ public class EnvSerialTests
     [Theory]
     [InlineData("wg3020")]
     [InlineData("wg3019")]
-    public async Task AttWG_SetThenReadBack(string model)
+    public async Task AttWG_SetIdnThenReadBack(string model)
     {
         using var port = new StubPort(model);
         Env_Att_WG3020 att = model == "wg3020" ? new Env_Att_WG3020() : new Env_Att_WG3019();
         Assert.True(await att.SetConnParam(port.Param));
         Assert.True(await att.SetAttAsync(1545, 7.26));
+        Assert.True(att.TryIdn(out var idn, out var ex), ex?.Message);
+        Assert.Contains(model.ToUpper(), (string)idn!);
         Assert.Equal(7.3, await att.GetAttValue());
     }
 

@@ -404,7 +404,7 @@ namespace GLibV2.IO
                                     while (!ct.IsCancellationRequested)
                                     {
                                         ReadResult reader;
-                                        if (_sp.BytesToRead > 0) { reader = _reader.ReadAsync().Result; }
+                                        if (_sp.BytesToRead > 0) { reader = await _reader.ReadAsync(); }
                                         else { await Task.Delay(10); continue; }
                                         ReadOnlySequence<byte> buffer = reader.Buffer;
                                         if (TryRead(ref buffer, pGen.TryAnalysisGen, out _result, out _anaex))
@@ -491,7 +491,7 @@ namespace GLibV2.IO
                                     while (!ct.IsCancellationRequested)
                                     {
                                         ReadResult reader;
-                                        if (_sp.BytesToRead > 0) { reader = _reader.ReadAsync().Result; }
+                                        if (_sp.BytesToRead > 0) { reader = await _reader.ReadAsync(); }
                                         else { await Task.Delay(10); continue; }
                                         ReadOnlySequence<byte> buffer = reader.Buffer;
                                         if (TryRead(ref buffer, p.TryAnalysis, out _result, out _anaex))
