@@ -10,6 +10,7 @@ public sealed class MeterBasic : LineInstrument
 {
     private static readonly string[] Basic1000 = { "*IDN?", "WAV", "WAV?", "POW?", "RATIO", "RATIO:EXIT", "WIPE:RATIO" };
 
+    private readonly string _model;
     private readonly double _power;
     private readonly bool _full;
     private string _name, _sn = "SN0001";
@@ -22,7 +23,7 @@ public sealed class MeterBasic : LineInstrument
     private readonly List<(int Wavelength, double Power)> _history = new();
     private readonly SortedSet<int> _extra = new();
 
-    public MeterBasic(string model, double power, bool full) => (_name, _power, _full) = (model, power, full);
+    public MeterBasic(string model, double power, bool full) => (_model, _name, _power, _full) = (model, model, power, full);
 
     public string BTName { get; private set; } = "";
 
@@ -36,7 +37,7 @@ public sealed class MeterBasic : LineInstrument
         if (!_full && !Basic1000.Contains(cmd)) return Refused;
         switch (cmd)
         {
-            case "*IDN?": return $"STAND-IN,{_name},{_sn}";
+            case "*IDN?": return $"STAND-IN,{_model},{_sn}";
             case "VER?": return $"{_name},{_sn}";
             case "NAME" when arg.Length > 0: _name = arg; return "OK";
             case "SN" when arg.Length > 0: _sn = arg; return "OK";

@@ -143,6 +143,17 @@ public class BasicMeterTests
     }
 
     [Fact]
+    public async Task SetConnParam_FalseOnAnotherInstrument()
+    {
+        using var wg3020 = new StubPort("wg3020");
+        Assert.False(await new Prod_Opm_Basic_Gen().SetConnParam(wg3020.Param));
+        using var basic1000 = new StubPort("basic-1000");
+        Assert.False(await new Prod_Opm_Basic_Gen().SetConnParam(basic1000.Param));
+        using var otdr = new StubPort("otdr");
+        Assert.False(await new Prod_Opm_Basic_1000().SetConnParam(otdr.Param));
+    }
+
+    [Fact]
     public async Task CallBeforeSetConnParam_Throws()
     {
         await Assert.ThrowsAsync<ArgumentNullException>(() => new Prod_Opm_Basic_Gen().GetVerAsync());

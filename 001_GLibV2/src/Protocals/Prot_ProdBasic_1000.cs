@@ -4,13 +4,13 @@ namespace GLibV2.Protocals;
 
 /// <summary>
 /// Basic-1000 单机光功率计(1000, 1000R, 1000S), 文本行协议(行尾 \r\n), 设置指令应答 OK/ERR:
-/// *IDN? → 识别(含型号); WAV 波长; WAV? → 波长; POW? → 功率(dBm);
+/// *IDN? → 识别(含 BASIC-1000, 1000mini 的 BASIC-1000MINI 亦含); WAV 波长; WAV? → 波长; POW? → 功率(dBm);
 /// RATIO 修正值(当前波长, dB, 进入修正模式); RATIO:EXIT 退出修正模式; WIPE:RATIO.
 /// 其余成员设备没有, 为 null
 /// </summary>
 public class Prot_ProdBasic_1000 : IProt_ProdOpm_Basic
 {
-    public Prot_ProdBasic_1000() : this("1000") { }
+    public Prot_ProdBasic_1000() : this("BASIC-1000") { }
 
     protected Prot_ProdBasic_1000(string model)
     {

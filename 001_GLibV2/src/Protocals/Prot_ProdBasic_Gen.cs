@@ -4,7 +4,7 @@ namespace GLibV2.Protocals;
 
 /// <summary>
 /// 通用单机光功率计, 文本行协议(行尾 \r\n), 设置指令应答 OK/ERR:
-/// *IDN? → 识别; VER? → 型号,序列号; NAME 型号; SN 序列号; WAV 波长; WAV? → 波长; POW? → 功率(dBm);
+/// *IDN? → 识别(含 OPM); VER? → 型号,序列号; NAME 型号; SN 序列号; WAV 波长; WAV? → 波长; POW? → 功率(dBm);
 /// CAL:ENTER; CAL:LEVEL 档位; CAL:LINEAR 点(1/2),功率; CAL:SAVE; CAL:EXIT;
 /// RATIO 修正值(当前波长, dB); ISO 1490/1550; WIPE:LINEAR; WIPE:RATIO; WIPE:HISTORY;
 /// HIST:COUNT? → 条数; HIST? 序号 → 波长,功率; VFL 1/0,频率; VFL:POWER 功率; VFL:CAL 当前功率;
@@ -12,7 +12,7 @@ namespace GLibV2.Protocals;
 /// </summary>
 public class Prot_ProdBasic_Gen : IProt_ProdOpm_Basic
 {
-    public Protocal Idn { get; } = AsciiLine.Idn();
+    public Protocal Idn { get; } = AsciiLine.Idn("OPM");
 
     public Protocal<(string Model, string SN)?>? GetVer { get; } = Ask<(string Model, string SN)?>(nameof(GetVer), _ => "VER?", s => s.Split(',') is [var model, var sn] ? (model, sn) : null);
 
