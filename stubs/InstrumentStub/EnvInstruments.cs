@@ -6,8 +6,9 @@ namespace InstrumentStub;
 /// <summary>2S02 attenuator: ATT wave,att.</summary>
 public sealed class Att2S02 : LineInstrument
 {
-    private int _wavelength;
-    private double _att;
+    public int Wavelength { get; private set; }
+
+    public double Att { get; private set; }
 
     protected override string? Answer(string cmd, string arg)
     {
@@ -18,7 +19,7 @@ public sealed class Att2S02 : LineInstrument
                 var p = arg.Split(',');
                 var (wave, att) = (int.Parse(p[0]), D(p[1]));
                 if (att is < 0 or > 60) return Refused;
-                (_wavelength, _att) = (wave, att);
+                (Wavelength, Att) = (wave, att);
                 return "OK";
             default: return Refused;
         }
@@ -29,17 +30,18 @@ public sealed class Att2S02 : LineInstrument
 public sealed class AttWG : LineInstrument
 {
     private readonly string _model;
-    private int _wavelength = 1310;
     private double _att;
 
     public AttWG(string model) => _model = model;
+
+    public int Wavelength { get; private set; } = 1310;
 
     protected override string? Answer(string cmd, string arg)
     {
         switch (cmd)
         {
             case "*IDN?": return "STAND-IN," + _model;
-            case "WAV": _wavelength = int.Parse(arg); return "OK";
+            case "WAV": Wavelength = int.Parse(arg); return "OK";
             case "ATT":
                 var att = D(arg);
                 if (att is < 0 or > 90) return Refused;
@@ -103,12 +105,12 @@ public sealed class RelayLCUS : Instrument
     }
 }
 
-/// <summary>GW Instek GPD-X303S: *IDN?, REMOTE, LOCAL, IOUTn?, VOUTn?; an error message for what it doesn't take.</summary>
+/// <summary>GW Instek GPD-X303S: *IDN?, REMOTE, LOCAL, IOUTn?, VOUTn? (the levels of channel n); an error message for what it doesn't take.</summary>
 public sealed class PowerSupplyGPD : LineInstrument
 {
-    private readonly double _current, _volt;
+    private readonly double[] _current, _volt;
 
-    public PowerSupplyGPD(double current, double volt) => (_current, _volt) = (current, volt);
+    public PowerSupplyGPD(double[] current, double[] volt) => (_current, _volt) = (current, volt);
 
     public bool Remote { get; private set; }
 
@@ -123,8 +125,8 @@ public sealed class PowerSupplyGPD : LineInstrument
             case "*IDN?": return "GW INSTEK,GPD-3303S,SN:STANDIN,V1.00";
             case "REMOTE": Remote = true; return null;
             case "LOCAL": Remote = false; return null;
-            case "IOUT1?" or "IOUT2?": return F(_current, "0.000") + "A";
-            case "VOUT1?" or "VOUT2?": return F(_volt, "0.000") + "V";
+            case "IOUT1?" or "IOUT2?": return F(_current[cmd[4] - '1'], "0.000") + "A";
+            case "VOUT1?" or "VOUT2?": return F(_volt[cmd[4] - '1'], "0.000") + "V";
             default: return Refused;
         }
     }
@@ -163,6 +165,9 @@ public sealed class FrameAQ2200 : LineInstrument
     private readonly Dictionary<string, string> _settings = new();
 
     public FrameAQ2200(double power) => _power = power;
+
+    /// <summary>What the commands set, by module place and item (ATT3/:WAVELENGTH, SENSOR2/1:CONTINUOUS).</summary>
+    public IReadOnlyDictionary<string, string> Settings => _settings;
 
     protected override string Eol => "\n";
 

@@ -15,9 +15,7 @@ public sealed class MeterBasic : LineInstrument
     private readonly bool _full;
     private string _name, _sn = "SN0001";
     private int _wavelength = 1310, _level, _vflFreq;
-    private int? _iso;
-    private bool _ratioMode, _calMode, _vflOn;
-    private double _vflPower, _vflCal;
+    private bool _ratioMode, _calMode;
     private readonly Dictionary<int, double> _ratio = new();
     private readonly Dictionary<(int Level, int Point), double> _linear = new();
     private readonly List<(int Wavelength, double Power)> _history = new();
@@ -26,6 +24,14 @@ public sealed class MeterBasic : LineInstrument
     public MeterBasic(string model, double power, bool full) => (_model, _name, _power, _full) = (model, model, power, full);
 
     public string BTName { get; private set; } = "";
+
+    public int? Iso { get; private set; }
+
+    public bool VflOn { get; private set; }
+
+    public double VflPower { get; private set; }
+
+    public double VflCal { get; private set; }
 
     /// <summary>The linear calibration points saved by CAL:SAVE.</summary>
     public Dictionary<(int Level, int Point), double> SavedLinear { get; } = new();
@@ -64,17 +70,17 @@ public sealed class MeterBasic : LineInstrument
                 foreach (var (key, value) in _linear) SavedLinear[key] = value;
                 return "OK";
             case "CAL:EXIT" when _calMode: _calMode = false; return "OK";
-            case "ISO" when arg is "1490" or "1550": _iso = int.Parse(arg); return "OK";
+            case "ISO" when arg is "1490" or "1550": Iso = int.Parse(arg); return "OK";
             case "HIST:COUNT?": return _history.Count.ToString();
             case "HIST?":
                 var id = int.Parse(arg);
                 return id >= 1 && id <= _history.Count ? $"{_history[id - 1].Wavelength},{F(_history[id - 1].Power, "0.00")}" : Refused;
             case "VFL":
                 var v = arg.Split(',');
-                (_vflOn, _vflFreq) = (v[0] == "1", int.Parse(v[1]));
+                (VflOn, _vflFreq) = (v[0] == "1", int.Parse(v[1]));
                 return "OK";
-            case "VFL:POWER" when _vflOn: _vflPower = D(arg); return "OK";
-            case "VFL:CAL" when _vflOn: _vflCal = D(arg); return "OK";
+            case "VFL:POWER" when VflOn: VflPower = D(arg); return "OK";
+            case "VFL:CAL" when VflOn: VflCal = D(arg); return "OK";
             case "BT:NAME" when arg.Length > 0: BTName = arg; return "OK";
             case "EXWAV:ADD": return _extra.Add(int.Parse(arg)) ? "OK" : Refused;
             case "EXWAV:DEL": return _extra.Remove(int.Parse(arg)) ? "OK" : Refused;
@@ -94,6 +100,8 @@ public sealed class Otdr : LineInstrument
 
     private readonly Dictionary<string, string> _parameters = new();
     private bool _started;
+
+    public IReadOnlyDictionary<string, string> Parameters => _parameters;
 
     protected override string? Answer(string cmd, string arg)
     {

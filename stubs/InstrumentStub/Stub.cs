@@ -53,7 +53,8 @@ public abstract class Instrument
 {
     public static readonly string[] Names =
     {
-        "2s02", "wg3020", "wg3019", "lcusx8", "jw8402", "wg3023", "wg3034", "gpdx303s", "olp55",
+        "2s02", "wg3020", "wg3019", "lcusx8", "jw8402", "wg3023", "wg3034", "gpdx303s", "olp55", "aq2200",
+        "basic-gen", "basic-1000", "basic-1000mini", "pon-gen", "pon-hex", "pon-3g10", "otdr",
     };
 
     /// <summary>
@@ -71,7 +72,7 @@ public abstract class Instrument
             "jw8402" => new Switch("JW8402", "SW", 8),
             "wg3023" => new Switch("WG3023", "CH", 8),
             "wg3034" => new Switch("WG3034", "CH", 24),
-            "gpdx303s" => new PowerSupplyGPD(Level(0, 0.5), Level(1, 5)),
+            "gpdx303s" => new PowerSupplyGPD(new[] { Level(0, 0.5), Level(2, 0.5) }, new[] { Level(1, 5), Level(3, 5) }),
             "olp55" => new MeterOLP55(Level(0, -10)),
             "aq2200" => new FrameAQ2200(Level(0, -10)),
             "basic-gen" => new MeterBasic("OPM-GEN", Level(0, -10), true),

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
 using GLibV2.Device;
@@ -18,10 +19,11 @@ public class AQ2200Tests
         return port;
     }
 
-    private static TcpConnParam StartFrame(double power)
+    private static TcpConnParam StartFrame(double power, out FrameAQ2200 frame)
     {
         var port = FreePort();
-        Task.Factory.StartNew(() => Stub.Serve(() => Instrument.Create("aq2200", new[] { power }), port.ToString()), TaskCreationOptions.LongRunning);
+        var created = frame = (FrameAQ2200)Instrument.Create("aq2200", new[] { power });
+        Task.Factory.StartNew(() => Stub.Serve(() => created, port.ToString()), TaskCreationOptions.LongRunning);
         for (var i = 0; i < 100; i++)
         {
             try { using var probe = new TcpClient("127.0.0.1", port); break; }
@@ -31,12 +33,14 @@ public class AQ2200Tests
     }
 
     [Fact]
-    public async Task Att_SetThenReadBackOnSlot1_AndSlot10Refused()
+    public async Task Att_SetThenReadBackOnSlot3_AndSlot10Refused()
     {
         var att = new Env_Att_AQ2200();
-        Assert.True(await att.SetConnParam(StartFrame(0)));
-        Assert.True(await att.SetAttAsync(1550, 15.25, default, 1));
-        Assert.Equal(15.25, await att.GetAttValue(default, 1));
+        Assert.True(await att.SetConnParam(StartFrame(0, out var frame)));
+        Assert.True(await att.SetAttAsync(1550, 15.25, default, 3));
+        Assert.Equal(1550e-9, double.Parse(frame.Settings["ATT3/:WAVELENGTH"], CultureInfo.InvariantCulture), 1e-15);
+        Assert.Equal(15.25, await att.GetAttValue(default, 3));
+        Assert.Equal(0.0, await att.GetAttValue(default, 1));
         await Assert.ThrowsAsync<ArgumentOutOfRangeException>(() => att.SetAttAsync(1550, 3.0, default, 10));
     }
 
@@ -44,8 +48,9 @@ public class AQ2200Tests
     public async Task Std_PowerAtAWavelength()
     {
         var std = new Env_Std_AQ2200();
-        Assert.True(await std.SetConnParam(StartFrame(-7.5)));
+        Assert.True(await std.SetConnParam(StartFrame(-7.5, out _)));
         Assert.Equal(-7.5f, await std.GetPowerAsync(1310, default, 2, 1));
+        Assert.Equal(1310, await Connection.RunProtocalGenAsync<int?>(std.Param!, std.StdProt.GetWavelength, null, default, 2, 1));
     }
 
     [Fact]

@@ -36,7 +36,7 @@ public class BasicMeterTests
     }
 
     [Fact]
-    public async Task Gen_CalibrationWithSave_AndPoint3Refused()
+    public async Task Gen_CalibrationWithSaveAndWipe_AndPoint3Refused()
     {
         var (port, meter) = await Gen();
         using var _ = port;
@@ -46,8 +46,11 @@ public class BasicMeterTests
         Assert.True(await meter.SetLinearAsync(2, -20f));
         await Assert.ThrowsAsync<ArgumentException>(() => meter.SetLinearAsync(3, -30f));
         Assert.True(await meter.ExitCalModeAsync(save: true));
-        Assert.Equal(new[] { -10.0, -20.0 }, ((MeterBasic)port.Instrument!).SavedLinear.OrderBy(p => p.Key.Point).Select(p => p.Value));
+        var saved = ((MeterBasic)port.Instrument!).SavedLinear;
+        Assert.Equal(new[] { ((2, 1), -10.0), ((2, 2), -20.0) }, saved.OrderBy(p => p.Key.Point).Select(p => (p.Key, p.Value)));
         Assert.False(await meter.SetLevelAsync(1));
+        Assert.True(await meter.WipeLinearAsync());
+        Assert.Empty(saved);
     }
 
     [Fact]
@@ -67,6 +70,7 @@ public class BasicMeterTests
         var (port, meter) = await Gen();
         using var _ = port;
         Assert.True(await meter.SetIsoAsync(1490));
+        Assert.Equal(1490, ((MeterBasic)port.Instrument!).Iso);
         await Assert.ThrowsAsync<ArgumentException>(() => meter.SetIsoAsync(1310));
     }
 
@@ -86,14 +90,18 @@ public class BasicMeterTests
     }
 
     [Fact]
-    public async Task Gen_VflOnAndItsPower()
+    public async Task Gen_VflOnItsPowerAndOff()
     {
         var (port, meter) = await Gen();
         using var _ = port;
+        var vfl = (MeterBasic)port.Instrument!;
         Assert.False(await meter.SetVflPowerAsync(1.5f));
         Assert.True(await meter.TurnVflAsync(true, 2));
         Assert.True(await meter.SetVflPowerAsync(1.5f));
         Assert.True(await meter.CalVflPowerAsync(1.4f));
+        Assert.Equal((true, 1.5, 1.4), (vfl.VflOn, vfl.VflPower, vfl.VflCal));
+        Assert.True(await meter.TurnVflAsync(false, 0));
+        Assert.False(vfl.VflOn);
     }
 
     [Fact]
@@ -102,6 +110,7 @@ public class BasicMeterTests
         var (port, meter) = await Gen();
         using var _ = port;
         Assert.True(await meter.SetBTNameAsync("OPM-BT"));
+        Assert.Equal("OPM-BT", ((MeterBasic)port.Instrument!).BTName);
     }
 
     [Fact]
@@ -118,7 +127,7 @@ public class BasicMeterTests
     }
 
     [Fact]
-    public async Task Basic1000_PowerRatioAndExitRatioMode()
+    public async Task Basic1000_PowerRatioExitRatioModeAndWipe()
     {
         using var port = new StubPort("basic-1000", -8);
         var meter = new Prod_Opm_Basic_1000();
@@ -128,10 +137,11 @@ public class BasicMeterTests
         Assert.True(await meter.ExitRatioModeAsync());
         Assert.Equal(-8f, await meter.GetPowerAsync());
         Assert.Equal(1550, await meter.GetWavelengthAsync());
+        Assert.True(await meter.WipeRatioAsync());
     }
 
     [Fact]
-    public async Task Basic1000Mini_PowerAndRatio()
+    public async Task Basic1000Mini_PowerRatioAndExitRatioMode()
     {
         using var port = new StubPort("basic-1000mini", -8);
         var meter = new Prod_Opm_Basic_1000Mini();
@@ -140,6 +150,8 @@ public class BasicMeterTests
         Assert.Equal(1310, await meter.GetWavelengthAsync());
         Assert.True(await meter.SetRatioAsync(0.5f));
         Assert.Equal(-7.5f, await meter.GetPowerAsync());
+        Assert.True(await meter.ExitRatioModeAsync());
+        Assert.Equal(-8f, await meter.GetPowerAsync());
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using GLibV2.IO;
 using GLibV2.Protocals;
 using GLibV2.Utils;
 using Xunit;
@@ -15,6 +16,19 @@ public class CoreTests
         Assert.False(attr.VerifyParams(1.0, "a", null!));
         Assert.False(attr.VerifyParams(null!, "a", null!));
         Assert.False(attr.VerifyParams(1, "a"));
+    }
+
+    [Fact]
+    public async Task RunProtocalAsync_RefusingVpThrowsBeforeSending()
+    {
+        using var port = new StubPort("wg3023");
+        Connection.SerialConnParamInLock(port.Param);
+        var setChannel = new Prot_EnvOs_WG3023().SetChannel;
+        var p = new Protocal("SetChannel", setChannel.TryGenerateOrder, (byte[] data, out object? result, out AnalysisException? ex) => { (result, ex) = (data, null); return true; }, TimeSpan.FromSeconds(2));
+        var refused = new ArgumentOutOfRangeException("args");
+        VerifyParams vp = (out ArgumentException? ex, object[] args) => { ex = refused; return false; };
+        Assert.Same(refused, await Assert.ThrowsAsync<ArgumentOutOfRangeException>(() => Connection.RunProtocalAsync(port.Param, p, vp, default, 4)));
+        Assert.Equal(0, ((InstrumentStub.Switch)port.Instrument!).Sets);
     }
 
     [Fact]

@@ -15,6 +15,7 @@ public class EnvSerialTests
         var att = new Env_Att_2S02();
         Assert.True(await att.SetConnParam(port.Param));
         Assert.True(await att.SetAttAsync(1550, 12.5));
+        Assert.Equal((1550, 12.5), (((Att2S02)port.Instrument!).Wavelength, ((Att2S02)port.Instrument!).Att));
         await Task.Delay(50);
         Assert.Equal(1550, await att.GetWavelength());
         Assert.Equal(12.5, await att.GetAttValue());
@@ -30,6 +31,7 @@ public class EnvSerialTests
         Env_Att_WG3020 att = model == "wg3020" ? new Env_Att_WG3020() : new Env_Att_WG3019();
         Assert.True(await att.SetConnParam(port.Param));
         Assert.True(await att.SetAttAsync(1545, 7.26));
+        Assert.Equal(model == "wg3020" ? 1550 : 1310, ((AttWG)port.Instrument!).Wavelength);
         Assert.True(att.TryIdn(out var idn, out var ex), ex?.Message);
         Assert.Contains(model.ToUpper(), (string)idn!);
         Assert.Equal(7.3, await att.GetAttValue());
@@ -82,13 +84,13 @@ public class EnvSerialTests
     [Fact]
     public async Task GPDX303S_RemoteLocalCurrentVolt()
     {
-        using var port = new StubPort("gpdx303s", 0.512, 5);
+        using var port = new StubPort("gpdx303s", 0.1, 3, 0.512, 5);
         var ps = new Env_PowerSupply_GPD_X303S();
         Assert.True(await ps.SetConnParam(port.Param));
         Assert.True(await ps.RemoteModeAsync());
         Assert.True(((PowerSupplyGPD)port.Instrument!).Remote);
         Assert.Equal(0.512, await ps.OutCurrentAsync(2));
-        Assert.Equal(5.0, await ps.OutVoltAsync(1));
+        Assert.Equal(5.0, await ps.OutVoltAsync(2));
         Assert.True(await ps.LocalModeAsync());
         Assert.False(((PowerSupplyGPD)port.Instrument!).Remote);
     }
@@ -100,6 +102,7 @@ public class EnvSerialTests
         var std = new Env_Std_OLP55();
         Assert.True(await std.SetConnParam(port.Param));
         Assert.Equal(-12.34f, await std.GetPowerAsync(1490, default, 0, 0));
+        Assert.Equal(1490, await Connection.RunProtocalGenAsync<int?>(std.Param!, std.StdProt.GetWavelength, null, default));
     }
 
     [Fact]

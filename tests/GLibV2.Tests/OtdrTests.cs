@@ -17,7 +17,11 @@ public class OtdrTests
         var started = DateTime.Now;
         Assert.True(await otdr.TestOtdr(1550, 1000, 2000, 1, GLibV2.Protocals.OtdrResolution.High));
         Assert.True(DateTime.Now - started >= TimeSpan.FromSeconds(1));
+        var parameters = ((InstrumentStub.Otdr)port.Instrument!).Parameters;
+        string[] Sent() => new[] { "OTDR:WAV", "OTDR:PULSE", "OTDR:RANGE", "OTDR:AVG", "OTDR:RES" }.Select(k => parameters[k]).ToArray();
+        Assert.Equal(new[] { "1550", "1000", "2000", "1", "HIGH" }, Sent());
         Assert.True(await otdr.TestOtdr(1310, 1));
+        Assert.Equal(new[] { "1310", "50000", "500000", "1", "DEFAULT" }, Sent());
     }
 
     [Fact]

@@ -103,16 +103,27 @@ public class PonMeterTests
     [Theory]
     [InlineData("pon-hex", 1310)]
     [InlineData("pon-3g10", 1577)]
-    public async Task G10_ThresholdSetRoundTrip(string instrument, int third)
+    public async Task G10_FramesRoundTrip(string instrument, int third)
     {
-        var port = new StubPort(instrument);
-        using var _ = port;
+        using var port = new StubPort(instrument, -10);
         Prod_Opm_Pon_2G10 pon = instrument == "pon-hex" ? new Prod_Opm_Pon_2G10() : new Prod_Opm_Pon_3G10();
         Assert.True(await pon.SetConnParam(port.Param));
+        Assert.True(await pon.SetNameAsync("PON-X"));
+        Assert.True(await pon.SetSnAsync("P42"));
+        Assert.Equal(("PON-X", "P42"), await pon.GetVerAsync());
+        Assert.True(await pon.SetTime());
+        Assert.True(await pon.SetOffsetAsync(1550, true, 0.75f));
+        Assert.Equal(-9.25f, await pon.GetPowerAsync(1550, true));
+        Assert.Equal(-10f, await pon.GetPowerAsync(1550, false));
+        Assert.Equal(2, await pon.GetHistoryCountAsync());
+        var record = await pon.GetHistoryAsync(1);
+        Assert.Equal(new[] { new OpmRecord(1550, -9.25f) }, record!.OpmRecords);
+        Assert.InRange(record.TestTime!.Value, DateTime.Now.AddMinutes(-1), DateTime.Now.AddMinutes(1));
+        Assert.True(await pon.SetThresholdAsync(3, 1490, new ThresholdRecord(-24f, -27f)));
+        Assert.Equal(new ThresholdRecord(-24f, -27f), await pon.GetThresholdAsync(3, 1490));
         var set = new[] { (1490, new ThresholdRecord(-25f, -28f)), (1550, new ThresholdRecord(-20f, -23.5f)), (third, new ThresholdRecord(-18f, -21f)) };
         Assert.True(await pon.SetThresholdSetAsync(3, set));
         Assert.Equal(set.OrderBy(t => t.Item1), await pon.GetThresholdSetAsync(3));
-        Assert.Equal("PON-" + (instrument == "pon-hex" ? "2G10" : "3G10"), (await pon.GetVerAsync())!.Value.Model);
     }
 
     [Fact]
