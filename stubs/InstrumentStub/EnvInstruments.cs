@@ -157,12 +157,14 @@ public sealed class MeterOLP55 : LineInstrument
 
 /// <summary>
 /// Yokogawa AQ2200 frame (SCPI): attenuator modules by slot (:INPut), sensor modules by slot and channel
-/// (:SENSe, :INITiate, :FETCh). A command it doesn't take gets no answer.
+/// (:SENSe, :INITiate, :FETCh), wavelengths from 1200 to 1700 nm. A command it doesn't take gets no answer and
+/// leaves an error in the queue that :SYSTem:ERRor? reads, also after a setting on the same line (SET;:SYSTem:ERRor?).
 /// </summary>
 public sealed class FrameAQ2200 : LineInstrument
 {
     private readonly double _power;
     private readonly Dictionary<string, string> _settings = new();
+    private readonly Queue<string> _errors = new();
 
     public FrameAQ2200(double power) => _power = power;
 
@@ -176,14 +178,22 @@ public sealed class FrameAQ2200 : LineInstrument
     protected override string? Answer(string cmd, string arg)
     {
         if (cmd == "*IDN?") return "YOKOGAWA,AQ2211,STANDIN,1.00";
+        if (cmd.ToUpperInvariant() == ":SYSTEM:ERROR?") return _errors.TryDequeue(out var error) ? error : "0,\"No error\"";
+        if (arg.IndexOf(';') is var semi and >= 0)
+        {
+            Answer(cmd, arg[..semi]);
+            var next = arg[(semi + 1)..].Split(' ', 2);
+            return Answer(next[0], next.Length > 1 ? next[1] : "");
+        }
         var m = System.Text.RegularExpressions.Regex.Match(cmd.ToUpperInvariant(),
             @"^:(INPUT|SENSE|INITIATE|FETCH)(\d+)(?::CHANNEL(\d+))?:(ATTENUATION|WAVELENGTH|POWER:WAVELENGTH|CONTINUOUS|POWER)(\?)?$");
-        if (!m.Success) return null;
+        if (!m.Success) return Error("-113,\"Undefined header\"");
         var (head, place, item) = (m.Groups[1].Value, m.Groups[2].Value + "/" + m.Groups[3].Value, m.Groups[4].Value);
         var key = $"{(head == "INPUT" ? "ATT" : "SENSOR")}{place}:{item}";
         if (!m.Groups[5].Success)
         {
-            if (head is not ("INPUT" or "SENSE" or "INITIATE") || arg.Length == 0) return null;
+            if (head is not ("INPUT" or "SENSE" or "INITIATE") || arg.Length == 0) return Error("-113,\"Undefined header\"");
+            if (item.EndsWith("WAVELENGTH") && D(arg.ToUpperInvariant().Replace("NM", "")) is < 1200 or > 1700) return Error("-222,\"Data out of range\"");
             _settings[key] = item switch
             {
                 "ATTENUATION" => F(D(arg), "0.000"),
@@ -198,5 +208,11 @@ public sealed class FrameAQ2200 : LineInstrument
         }
         var value = _settings.GetValueOrDefault(key, item == "CONTINUOUS" ? "0" : "0.0");
         return item == "ATTENUATION" ? F(D(value), "+0.00000E+000;-0.00000E+000") : value;
+    }
+
+    private string? Error(string error)
+    {
+        _errors.Enqueue(error);
+        return null;
     }
 }

@@ -42,6 +42,9 @@ public class AQ2200Tests
         Assert.Equal(15.25, await att.GetAttValue(default, 3));
         Assert.Equal(0.0, await att.GetAttValue(default, 1));
         await Assert.ThrowsAsync<ArgumentOutOfRangeException>(() => att.SetAttAsync(1550, 3.0, default, 10));
+        Assert.False(await att.SetAttAsync(850, 5.0, default, 3));
+        Assert.Equal(1550, await att.GetWavelength());
+        Assert.Equal(15.25, await att.GetAttValue(default, 3));
     }
 
     [Fact]
@@ -51,13 +54,21 @@ public class AQ2200Tests
         Assert.True(await std.SetConnParam(StartFrame(-7.5, out _)));
         Assert.Equal(-7.5f, await std.GetPowerAsync(1310, default, 2, 1));
         Assert.Equal(1310, await Connection.RunProtocalGenAsync<int?>(std.Param!, std.StdProt.GetWavelength, null, default, 2, 1));
+        Assert.Null(await std.GetPowerAsync(850, default, 2, 1));
     }
 
     [Fact]
-    public async Task SetConnParam_FalseWhereNothingListens()
+    public async Task SetConnParam_FalseWhereNothingListensOrAnswers()
     {
         var std = new Env_Std_AQ2200();
         Assert.False(await std.SetConnParam(new TcpConnParam("127.0.0.1", FreePort())));
         Assert.Null(std.Param);
+        var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        try
+        {
+            Assert.False(await std.SetConnParam(new TcpConnParam("127.0.0.1", ((IPEndPoint)silent.LocalEndpoint).Port)).WaitAsync(TimeSpan.FromSeconds(10)));
+        }
+        finally { silent.Stop(); }
     }
 }

@@ -95,7 +95,7 @@ public sealed class Env_Att_AQ2200 : IEnv_Att, IDevice
             throw new ArgumentNullException(null, nameof(CheckNotNull));
         }
 
-        var slot = extra_args[0];
+        var slot = extra_args.FirstOrDefault();
 
         static bool VerifyFunc1(out ArgumentException? ex, object[] args)
         {
@@ -129,9 +129,15 @@ public sealed class Env_Att_AQ2200 : IEnv_Att, IDevice
         var vpAtt = new VerifyParams(VerifyFunc2);
 
 
-        await Connection.RunProtocalGenAsync<bool>(Param!, AttProt.SetWavelength, vpWave, token, slot, wavelength);
+        if (!await Connection.RunProtocalGenAsync<bool>(Param!, AttProt.SetWavelength, vpWave, token, slot, wavelength))
+        {
+            return false;
+        }
         await Task.Delay(100);
-        await Connection.RunProtocalGenAsync<bool>(Param!, AttProt.SetAtt, vpAtt, token, slot, attValue);
+        if (!await Connection.RunProtocalGenAsync<bool>(Param!, AttProt.SetAtt, vpAtt, token, slot, attValue))
+        {
+            return false;
+        }
         _currentWavelength = wavelength;
         _currentAttValue = attValue;
         return true;
@@ -151,7 +157,7 @@ public sealed class Env_Att_AQ2200 : IEnv_Att, IDevice
             throw new ArgumentNullException(null, nameof(CheckNotNull));
         }
 
-        var slot = extra_args[0];
+        var slot = extra_args.FirstOrDefault();
 
         static bool VerifyFunc(out ArgumentException? ex, object[] args)
         {

@@ -125,7 +125,7 @@ namespace GLibV2.Device
                 catch { }
             }
 
-            if (wave == null)
+            if (wave != wavelength)
                 return null;
 
             if (!await SetContinuousMeasureAsync(token, slot, channel))

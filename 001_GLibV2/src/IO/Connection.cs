@@ -63,7 +63,7 @@ namespace GLibV2.IO
                             using var intervalSource = new CancellationTokenSource();
                             using var compositCancel = CancellationTokenSource.CreateLinkedTokenSource(token, intervalSource.Token);
                             await _stream.WriteAsync(order.AsMemory(0, order.Length), token);
-                            var interval = new System.Timers.Timer(p.Interval!.Value.TotalMilliseconds) { AutoReset = false };
+                            using var interval = new System.Timers.Timer(p.Interval!.Value.TotalMilliseconds) { AutoReset = false };
                             interval.Elapsed += (_, _) => { intervalSource.Cancel(); };
                             interval.Start();
                             List<byte> fullArray = new();
@@ -73,7 +73,7 @@ namespace GLibV2.IO
                                 {
                                     if (compositCancel.IsCancellationRequested) { return; }
                                     var buff = new byte[1024];
-                                    var l = await _stream.ReadAsync(buff);
+                                    var l = await _stream.ReadAsync(buff, compositCancel.Token);
                                     fullArray.AddRange(buff[..l]);
                                     if (p.TryAnalysis(fullArray.ToArray(), out result, out _)) { return; }
                                     Task.Delay(50).Wait();
@@ -228,9 +228,11 @@ namespace GLibV2.IO
                             }
                         case ProtocalMode.Send:
                             if (!pGen.TryGenerateOrder(out byte[]? order_samp, out var e_samp, vp, args)) { throw e_samp; }
-                            token.Register(() => { _stream.Dispose(); });
-                            _result = default;
-                            await _stream.WriteAsync(order_samp, 0, order_samp.Length);
+                            using (token.Register(() => { _stream.Dispose(); }))
+                            {
+                                _result = default;
+                                await _stream.WriteAsync(order_samp, 0, order_samp.Length);
+                            }
                             break;
                         default:
                             _result = default;
