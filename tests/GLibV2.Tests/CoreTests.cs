@@ -32,6 +32,18 @@ public class CoreTests
     }
 
     [Fact]
+    public void TryRunProtocalSerialGen_FalseWithoutAReply_AndAnalysisErrorGiven()
+    {
+        using var silent = new StubPort(null);
+        Connection.SerialConnParamInLock(silent.Param);
+        Assert.False(Connection.TryRunProtocalSerialGen(silent.Param, new Prot_EnvOs_WG3023().SetChannel, null, out _, out _, 4));
+        using var other = new StubPort("wg3020");
+        Connection.SerialConnParamInLock(other.Param);
+        Assert.False(Connection.TryRunProtocalSerialGen(other.Param, new Prot_EnvOs_WG3023().GetChannel, null, out _, out var ex));
+        Assert.IsType<AnalysisException>(ex);
+    }
+
+    [Fact]
     public void IsDisable_MemberGivenOrLeftOut()
     {
         Assert.False(ProtocalEx.IsDisable(new Prot_ProdPon_Gen(), "GetHistoryCountAsync"));

@@ -377,6 +377,7 @@ namespace GLibV2.IO
             var (portName, baudRate) = serialConnParam;
             AnalysisException? _anaex = null;
             T? _result = default;
+            var _analysed = false;
             try
             {
                 var _semaphoreSlim = GetSemaphoreSlim(serialConnParam);
@@ -411,6 +412,7 @@ namespace GLibV2.IO
                                         ReadOnlySequence<byte> buffer = reader.Buffer;
                                         if (TryRead(ref buffer, pGen.TryAnalysisGen, out _result, out _anaex))
                                         {
+                                            _analysed = true;
                                             _reader.AdvanceTo(buffer.Start, buffer.End);
                                             _reader.Complete();
                                             break;
@@ -426,7 +428,7 @@ namespace GLibV2.IO
                         default: break;
                     }
                     result = _result;
-                    ex = null;
+                    ex = _anaex;
                 }
                 catch (Exception e) { ex = e; }
                 finally
@@ -446,7 +448,7 @@ namespace GLibV2.IO
                     Trace.WriteLine($"AnalysisEx: {portName} Msg: {_anaex.Message}");
                 }
             }
-            return result is not null;
+            return _analysed && result is not null;
         }
 
         /// <summary>
@@ -513,7 +515,7 @@ namespace GLibV2.IO
                         default: break;
                     }
                     result = null;
-                    ex = null;
+                    ex = _anaex;
                 }
                 catch (Exception e) { ex = e; }
                 finally
