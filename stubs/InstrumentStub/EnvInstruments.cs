@@ -132,7 +132,7 @@ public sealed class PowerSupplyGPD : LineInstrument
     }
 }
 
-/// <summary>OLP-55 power meter: WAV, WAV?, MODE ABS, POW?.</summary>
+/// <summary>OLP-55 power meter: WAV (780-1650 nm), WAV?, MODE ABS, POW?.</summary>
 public sealed class MeterOLP55 : LineInstrument
 {
     private readonly double _power;
@@ -146,7 +146,7 @@ public sealed class MeterOLP55 : LineInstrument
         switch (cmd)
         {
             case "*IDN?": return "VIAVI,OLP-55,STAND-IN";
-            case "WAV": _wavelength = int.Parse(arg); return "OK";
+            case "WAV" when int.Parse(arg) is >= 780 and <= 1650: _wavelength = int.Parse(arg); return "OK";
             case "WAV?": return _wavelength.ToString();
             case "MODE" when arg is "ABS" or "REL": _mode = arg; return "OK";
             case "POW?": return _mode == "ABS" ? F(_power, "0.00") : Refused;

@@ -101,8 +101,9 @@ public class EnvSerialTests
         using var port = new StubPort("olp55", -12.34);
         var std = new Env_Std_OLP55();
         Assert.True(await std.SetConnParam(port.Param));
-        Assert.Equal(-12.34f, await std.GetPowerAsync(1490, default, 0, 0));
+        Assert.Equal(-12.34f, await std.GetPowerAsync(1490));
         Assert.Equal(1490, await Connection.RunProtocalGenAsync<int?>(std.Param!, std.StdProt.GetWavelength, null, default));
+        Assert.Null(await std.GetPowerAsync(1700));
     }
 
     [Fact]

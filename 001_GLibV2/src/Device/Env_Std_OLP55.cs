@@ -103,8 +103,8 @@ namespace GLibV2.Device
         {
             Check();
 
-            var slot = extra_args[0];
-            var channel = extra_args[1];
+            var slot = extra_args.ElementAtOrDefault(0);
+            var channel = extra_args.ElementAtOrDefault(1);
 
             int? wave = null;
             for (int i = 0; i < 3; ++i)
@@ -121,7 +121,7 @@ namespace GLibV2.Device
                 catch { }
             }
 
-            if (wave == null)
+            if (wave != wavelength)
                 return null;
 
             await Connection.RunProtocalGenAsync<bool>(Param, ((StdProts)StdProt).SetMeasureMode, default, token);
