@@ -55,6 +55,9 @@ public class EnvSerialTests
         Assert.Contains("CH3:ON", (string)(await relay.IdnAsync())!);
         Assert.True(await delay);
         Assert.Contains("CH3:OFF", (string)(await relay.IdnAsync())!);
+        using var cancel = new CancellationTokenSource(TimeSpan.FromMilliseconds(300));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => relay.SetDelay(3, TimeSpan.FromSeconds(5), cancel.Token));
+        Assert.Contains("CH3:OFF", (string)(await relay.IdnAsync())!);
     }
 
     [Theory]

@@ -68,7 +68,6 @@ public sealed class Env_Delay_LCUSX8 : IEnv_Delay, IDevice
         return Connection.TryRunProtocalSerialDynamic((SerialConnParam)Param!, IdnProt!.Idn, out result, out ex);
     }
 
-    private Stopwatch sw = new();
     public async Task<bool> SetDelay(int channel, TimeSpan interval, CancellationToken token = default)
     {
         if (!CheckNotNull)
@@ -76,16 +75,17 @@ public sealed class Env_Delay_LCUSX8 : IEnv_Delay, IDevice
             throw new ArgumentNullException(null, nameof(CheckNotNull));
         }
 
-        sw.Restart();
+        var sw = Stopwatch.StartNew();
         await Connection.RunProtocalGenAsync<bool>(Param!, DelayProt.SetDelay, null, token, channel, true);
         interval -= sw.Elapsed;
         interval -= TimeSpan.FromMilliseconds(3.8);
         if (interval > TimeSpan.Zero)
         {
-            await Task.Delay(interval, token);
+            await Task.Delay(interval, token).ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
         }
         sw.Stop();
         await Connection.RunProtocalGenAsync<bool>(Param!, DelayProt.SetDelay, null, token, channel, false);
+        token.ThrowIfCancellationRequested();
         return true;
     }
 
@@ -96,13 +96,13 @@ public sealed class Env_Delay_LCUSX8 : IEnv_Delay, IDevice
             throw new ArgumentNullException(null, nameof(CheckNotNull));
         }
 
-        sw.Restart();
+        var sw = Stopwatch.StartNew();
         await Connection.RunProtocalGenAsync<bool>(Param!, DelayProt.SetDelay, null, token, channel, true);
         var interval = closeInterval - sw.Elapsed;
         interval -= TimeSpan.FromMilliseconds(3.8);
         if (interval > TimeSpan.Zero)
         {
-            await Task.Delay(interval, token);
+            await Task.Delay(interval, token).ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
         }
         sw.Stop();
 
