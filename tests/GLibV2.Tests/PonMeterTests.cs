@@ -136,6 +136,13 @@ public class PonMeterTests
     }
 
     [Fact]
+    public void G3G10_LineThatIsNotHexIsAnAnalysisError()
+    {
+        Assert.False(new Prot_ProdPon_3G10HexString().GetPower!.TryAnalysisGen("A5ZZ\r\n"u8.ToArray(), out _, out var ex));
+        Assert.IsType<AnalysisException>(ex);
+    }
+
+    [Fact]
     public async Task Hex_AllAdcChannelPowers()
     {
         var (port, pon) = await Connect<Prod_Opm_Pon_Hex>("pon-hex", -10, -1.5, -20.25, -40);

@@ -149,7 +149,9 @@ public class Prot_ProdPon_Hex : IProt_ProdOpm_Pon, IProt_ProdCalEx
         {
             result = default;
             ex = null;
-            var frame = Decode(data);
+            byte[]? frame;
+            try { frame = Decode(data); }
+            catch (FormatException e) { ex = new AnalysisException(Encoding.ASCII.GetString(data), e, name); return false; }
             if (frame == null) return false;
             if (!TryUnframe(frame, cmd, out var payload, out var error))
             {
