@@ -16,7 +16,6 @@ public class EnvSerialTests
         Assert.True(await att.SetConnParam(port.Param));
         Assert.True(await att.SetAttAsync(1550, 12.5));
         Assert.Equal((1550, 12.5), (((Att2S02)port.Instrument!).Wavelength, ((Att2S02)port.Instrument!).Att));
-        await Task.Delay(50);
         Assert.Equal(1550, await att.GetWavelength());
         Assert.Equal(12.5, await att.GetAttValue());
         await Assert.ThrowsAsync<ArgumentOutOfRangeException>(() => att.SetAttAsync(1550, 70.0));

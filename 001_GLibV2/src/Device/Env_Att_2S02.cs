@@ -96,16 +96,15 @@ public sealed class Env_Att_2S02 : IEnv_Att, IDevice
         var verifyParam = new VerifyParams(VerifyFunc);
         var taskResult = Connection.RunProtocalGenAsync<bool>(Param!, AttProt.SetAtt, verifyParam, token, wavelength, attValue);
 
-        taskResult.ContinueWith((t) =>
+        return taskResult.ContinueWith((t) =>
         {
-            if (t.Result)
+            if (t.GetAwaiter().GetResult())
             {
                 _currentWavelength = wavelength;
                 _currentAttValue = attValue;
             }
+            return t.Result;
         });
-
-        return taskResult;
     }
 
     public Task<int?> GetWavelength(CancellationToken token = default, params int[] extra_args)
