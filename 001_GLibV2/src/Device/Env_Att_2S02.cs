@@ -40,6 +40,7 @@ public sealed class Env_Att_2S02 : IEnv_Att, IDevice
     {
         if (serialConnParam is SerialConnParam param)
         {
+            Reset();
             Param = param;
 
             Connection.SerialConnParamInLock(param);

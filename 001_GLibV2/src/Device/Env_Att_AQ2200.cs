@@ -37,6 +37,7 @@ public sealed class Env_Att_AQ2200 : IEnv_Att, IDevice
     {
         if (tcpConnParam is TcpConnParam param)
         {
+            Reset();
             Param = param;
 
             Connection.TcpConnParamInLock(param);

@@ -37,6 +37,7 @@ public class Env_Att_WG3020 : IEnv_Att, IDevice
     {
         if (serialConnParam is SerialConnParam param)
         {
+            Reset();
             Param = param;
 
             Connection.SerialConnParamInLock(param);

@@ -38,6 +38,7 @@ public sealed class Env_Delay_LCUSX8 : IEnv_Delay, IDevice
     {
         if (serialConnParam is SerialConnParam param)
         {
+            Reset();
             Param = param;
 
             Connection.SerialConnParamInLock(param);

@@ -51,6 +51,7 @@ namespace GLibV2.Device
         {
             if (tcpConnParam is TcpConnParam tcpConn)
             {
+                Reset();
                 Param = tcpConn;
                 Connection.TcpConnParamInLock(tcpConn);
 

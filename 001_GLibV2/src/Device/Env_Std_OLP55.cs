@@ -56,6 +56,7 @@ namespace GLibV2.Device
         {
             if (serialConnParam is SerialConnParam serialConn)
             {
+                Reset();
                 Param = serialConn;
                 Connection.SerialConnParamInLock(serialConn);
 

@@ -31,6 +31,7 @@ namespace GLibV2.Device
         {
             if (serialConnParam is SerialConnParam x)
             {
+                Reset();
                 Param = x;
                 Connection.SerialConnParamInLock(x);
                 try

@@ -24,6 +24,7 @@ public class Prod_Opm_Basic_Gen : IProd_Opm_BasicFactroy
     {
         if (serialConnParam is SerialConnParam s)
         {
+            Reset();
             Param = s;
             Connection.SerialConnParamInLock(s);
 

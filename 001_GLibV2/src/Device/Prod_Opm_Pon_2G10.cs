@@ -8,6 +8,7 @@ public class Prod_Opm_Pon_2G10 : Prod_Opm_Pon_Gen
     {
         if (serialConnParam is SerialConnParam connParam)
         {
+            Reset();
             Param = connParam;
             Connection.SerialConnParamInLock(connParam);
             try

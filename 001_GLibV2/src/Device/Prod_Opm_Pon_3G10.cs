@@ -7,6 +7,7 @@ public class Prod_Opm_Pon_3G10 : Prod_Opm_Pon_2G10
     {
         if (serialConnParam is SerialConnParam connParam)
         {
+            Reset();
             Param = connParam;
             Connection.SerialConnParamInLock(connParam);
             try

@@ -28,6 +28,7 @@ public class Prod_Opm_Pon_Gen : IProd_Opm_PonClient, IProd_Opm_PonFactroy
     {
         if (serialConnParam is SerialConnParam connParam)
         {
+            Reset();
             Param = connParam;
             Connection.SerialConnParamInLock(connParam);
             try

@@ -27,6 +27,7 @@ public class Prod_Opm_Pon_Hex : IDevice
     {
         if (serialConnParam is SerialConnParam connParam)
         {
+            Reset();
             Param = connParam;
             Connection.SerialConnParamInLock(connParam);
             try

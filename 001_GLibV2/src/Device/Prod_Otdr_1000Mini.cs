@@ -40,6 +40,7 @@ public class Prod_Otdr_1000Mini : IProd_Otdr
     {
         if (serialConnParam is SerialConnParam connParam)
         {
+            Reset();
             Param = connParam;
             Connection.SerialConnParamInLock(connParam);
             try
