@@ -20,6 +20,7 @@ namespace MelmeTia
                 case "Enable":
                     value = value == "true" ? "true" : "false";
                     break;
+                case "List":
                 case "Param":
                     break;
                 default:

@@ -30,9 +30,12 @@ public class MelmeTiaTests
         Assert.True(ConfigurationHelper.DeleteSetting("Param_Port"));
         Assert.False(ConfigurationHelper.DeleteSetting("Param_Port"));
         Assert.Throws<ArgumentException>(() => ConfigurationHelper.GetSetting("Param_Port"));
-        Assert.Throws<ArgumentException>(() => ConfigurationHelper.AddSetting("List_Ports", "a,b"));
+        ConfigurationHelper.AddSetting("List_Ports", "a,b");
+        Assert.Equal(new[] { "a", "b" }, ConfigurationHelper.GetSetting("List_Ports"));
+        Assert.Throws<ArgumentException>(() => ConfigurationHelper.AddSetting("Other_Ports", "a,b"));
         ConfigurationHelper.DeleteSetting("Enable_Test");
         ConfigurationHelper.DeleteSetting("Enable_Other");
+        ConfigurationHelper.DeleteSetting("List_Ports");
     }
 
     [Fact]
