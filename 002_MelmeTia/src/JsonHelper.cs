@@ -17,7 +17,7 @@ namespace MelmeTia
 
             if (!Directory.Exists(catlogPath))
                 Directory.CreateDirectory(catlogPath);
-            String pattern = @"[A-Z0-9a-z_' ]{1,20}\.json";
+            String pattern = @"^[A-Z0-9a-z_' ]{1,20}\.json$";
             if (!Regex.IsMatch(filename,pattern))//filename沒有正確副檔名
             {
                 filename = filename + ".json";
@@ -35,7 +35,7 @@ namespace MelmeTia
                         sw.Write(json);
                     }
                 }
-                catch { Thread.Sleep(100); continue; }
+                catch (IOException) { Thread.Sleep(100); continue; }
                 break;
             }
         }
@@ -43,7 +43,7 @@ namespace MelmeTia
         
         public static T DeserializeFromJson<T>(String filename="")
         {
-            String pattern = @"[A-Z0-9a-z_' ]{1,20}\.json";
+            String pattern = @"^[A-Z0-9a-z_' ]{1,20}\.json$";
           
 
             if (!Regex.IsMatch(filename, pattern))//filename沒有正確副檔名

@@ -54,13 +54,14 @@ public class MelmeTiaTests
     }
 
     [Fact]
-    public void Json_RoundTripInConfigurations_MissingFileThrows()
+    public async Task Json_RoundTripInConfigurations_MissingFileAndUnwritablePathThrow()
     {
         var path = InConfigurations("readings.json");
         JsonHelper.SerializeToJson(new Dictionary<string, float> { ["1310"] = -10.5f }, "readings");
         Assert.True(File.Exists(path));
         Assert.Equal(-10.5f, JsonHelper.DeserializeFromJson<Dictionary<string, float>>("readings.json")["1310"]);
         Assert.Throws<FileNotFoundException>(() => JsonHelper.DeserializeFromJson<Dictionary<string, float>>("nothing"));
+        await Assert.ThrowsAsync<UnauthorizedAccessException>(() => Task.Run(() => JsonHelper.SerializeToJson(new Dictionary<string, float>())).WaitAsync(TimeSpan.FromSeconds(10)));
     }
 
     [Fact]
