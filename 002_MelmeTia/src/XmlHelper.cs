@@ -23,11 +23,11 @@ namespace MelmeTia
             {
                 var attrFields =
                     from field in fieldArr
-                    select new XAttribute(field.Name, field.GetValue(item));
+                    select new XAttribute(field.Name, field.GetValue(item) ?? "");
 
                 var attrProperties =
                     from property in propertyArr
-                    select new XAttribute(property.Name, property.GetValue(item));
+                    select new XAttribute(property.Name, property.GetValue(item) ?? "");
 
                 var xele = new XElement(
                     typeof(T).Name,
@@ -38,6 +38,7 @@ namespace MelmeTia
                 xeleList.Add(xele);
             }
             var xmlStudents = new XElement(typeof(T).Name, xeleList);
+            Directory.CreateDirectory(Path.GetDirectoryName(filePath));
             xmlStudents.Save(filePath);
         }
 
@@ -139,7 +140,7 @@ namespace MelmeTia
 
         public static void Create<T>(IEnumerable<T> tArray)
         {
-            string filePath = Path.Combine(Environment.CurrentDirectory, "Configurations", "tArray.xml");
+            string filePath = Path.Combine(Environment.CurrentDirectory, "Configurations", $"{typeof(T).Name}.xml");
             FieldInfo[] fieldArr = typeof(T).GetFields();
             PropertyInfo[] propertyArr = typeof(T).GetProperties();
 
@@ -152,11 +153,11 @@ namespace MelmeTia
             {
                 var attrFields =
                     from field in fieldArr
-                    select new XAttribute(field.Name, field.GetValue(item));
+                    select new XAttribute(field.Name, field.GetValue(item) ?? "");
 
                 var attrProperties =
                     from property in propertyArr
-                    select new XAttribute(property.Name, property.GetValue(item));
+                    select new XAttribute(property.Name, property.GetValue(item) ?? "");
 
                 var xele = new XElement(
                     typeof(T).Name,
@@ -167,6 +168,7 @@ namespace MelmeTia
                 xeleList.Add(xele);
             }
             var xmlStudents = new XElement(typeof(T).Name, xeleList);
+            Directory.CreateDirectory(Path.GetDirectoryName(filePath));
             xmlStudents.Save(filePath);
         }
 

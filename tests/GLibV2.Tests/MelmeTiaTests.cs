@@ -16,6 +16,8 @@ public class MelmeTiaTests
 
     public record Port(string Name, int Baud);
 
+    public record Slot(int Number);
+
     [Fact]
     public void Setting_AddedReadTypedChangedDeleted_OtherPrefixRefused()
     {
@@ -68,19 +70,21 @@ public class MelmeTiaTests
     public void Xml_CreateReadOfBaseLinqXml_AndOtherElementRefused()
     {
         var path = InConfigurations("Fiber.xml");
-        XmlHelper.CreateXML(new[] { new Fiber { Name = "A", Loss = 0.35 }, new Fiber { Name = "B", Loss = 0.2 } });
+        XmlHelper.CreateXML(new[] { new Fiber { Name = "A", Loss = 0.35 }, new Fiber { Name = "B", Loss = 0.2 }, new Fiber { Name = null!, Loss = 0.1 } });
         Assert.True(File.Exists(path));
         var read = XmlHelper.ReadXML<Fiber>().OrderBy(f => f.Name).ToArray();
-        Assert.Equal(new[] { ("A", 0.35), ("B", 0.2) }, read.Select(f => (f.Name, f.Loss)));
+        Assert.Equal(new[] { ("", 0.1), ("A", 0.35), ("B", 0.2) }, read.Select(f => (f.Name, f.Loss)));
         Assert.Throws<ArgumentException>(() => new Fiber(new XElement("Other")));
     }
 
     [Fact]
-    public void Xml_CreateReadThroughLinqXmlFactory()
+    public void Xml_CreateReadThroughLinqXmlFactory_AFileEachType()
     {
-        var path = InConfigurations("tArray.xml");
+        var path = InConfigurations("Port.xml");
         XmlHelper.Create(new[] { new Port("/dev/ttyS0", 9600), new Port("/dev/ttyS1", 115200) });
+        XmlHelper.Create(new[] { new Slot(3) });
         Assert.True(File.Exists(path));
-        Assert.Equal(new[] { new Port("/dev/ttyS0", 9600), new Port("/dev/ttyS1", 115200) }, XmlHelper.Read<Port>("tArray").OrderBy(p => p.Baud));
+        Assert.Equal(new[] { new Port("/dev/ttyS0", 9600), new Port("/dev/ttyS1", 115200) }, XmlHelper.Read<Port>("Port").OrderBy(p => p.Baud));
+        Assert.Equal(new[] { new Slot(3) }, XmlHelper.Read<Slot>("Slot"));
     }
 }
