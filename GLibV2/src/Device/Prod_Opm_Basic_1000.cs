@@ -36,7 +36,7 @@ namespace GLibV2.Device
                 Connection.SerialConnParamInLock(x);
                 try
                 {
-                    if ((await Connection.RunProtocalAsync(Param, IdnProt.Idn, null, default(CancellationToken))) != null)
+                    if (await Connection.RunProtocalAsync(Param, IdnProt.Idn) != null)
                         return true;
                 }
                 catch { }
@@ -86,7 +86,7 @@ namespace GLibV2.Device
         {
             if (!CheckNotNull)
                 return Task.FromException<bool>(new ArgumentNullException(null, nameof(CheckNotNull)));
-            return Connection.RunProtocalGenAsync<bool>(Param, FullProt.SetWavelength, vp, token, new object[] { wave });
+            return Connection.RunProtocalGenAsync<bool>(Param, FullProt.SetWavelength, vp, token, wave);
         }
 
         public Task<bool> WipeLinearAsync(CancellationToken token = default)
@@ -112,7 +112,7 @@ namespace GLibV2.Device
         {
             if (!CheckNotNull)
                 throw new ArgumentNullException(null, nameof(CheckNotNull));
-            if (!await Connection.RunProtocalGenAsync<bool>(Param, FullProt.SetWavelength, vp, token, new object[] { wave }))
+            if (!await Connection.RunProtocalGenAsync<bool>(Param, FullProt.SetWavelength, vp, token, wave))
                 return null;
             await Task.Delay(1000);
             return await Connection.RunProtocalGenAsync<float?>(Param, FullProt.GetPower, null, token);
@@ -157,10 +157,9 @@ namespace GLibV2.Device
         {
             if (!CheckNotNull)
                 throw new ArgumentNullException(null, nameof(CheckNotNull));
-            VerifyParams vp2 = _ratioVerify ??= new VerifyParams(CheckRatioArgs);
-            if (!await Connection.RunProtocalGenAsync<bool>(Param, FullProt.SetWavelength, vp, token, new object[] { wave }))
+            if (!await Connection.RunProtocalGenAsync<bool>(Param, FullProt.SetWavelength, vp, token, wave))
                 return false;
-            return await Connection.RunProtocalGenAsync<bool>(Param, FullProt.SetRatio, vp2, token, new object[] { ratio });
+            return await Connection.RunProtocalGenAsync<bool>(Param, FullProt.SetRatio, CheckRatioArgs, token, ratio);
         }
 
         public async Task<bool> SetRatioAsync(float ratio, VerifyParams vp = null, CancellationToken token = default)
@@ -168,8 +167,8 @@ namespace GLibV2.Device
             if (!CheckNotNull)
                 throw new ArgumentNullException(null, nameof(CheckNotNull));
             if (vp == null)
-                vp = _ratioVerify ??= new VerifyParams(CheckRatioArgs);
-            return await Connection.RunProtocalGenAsync<bool>(Param, FullProt.SetRatio, vp, token, new object[] { ratio });
+                vp = CheckRatioArgs;
+            return await Connection.RunProtocalGenAsync<bool>(Param, FullProt.SetRatio, vp, token, ratio);
         }
 
         public Task<bool> ExitRatioModeAsync(CancellationToken token = default)
@@ -214,10 +213,8 @@ namespace GLibV2.Device
             return Task.FromResult(Array.Empty<int>());
         }
 
-        public Protocals.IProt_ProdOpm_Basic FullProt { get; }
-          = new Protocals.Prot_ProdBasic_1000();
-
-        private static VerifyParams _ratioVerify;
+        public IProt_ProdOpm_Basic FullProt { get; }
+          = new Prot_ProdBasic_1000();
 
         private static bool CheckRatioArgs(out ArgumentException ex, object[] args)
         {

@@ -30,7 +30,7 @@ public class Prod_Opm_Basic_Gen : IProd_Opm_BasicFactroy
 
             try
             {
-                if (await Connection.RunProtocalAsync(Param, IdnProt.Idn, null, default, Array.Empty<object>()) != null)
+                if (await Connection.RunProtocalAsync(Param, IdnProt.Idn) != null)
                 {
                     return true;
                 }
@@ -53,7 +53,7 @@ public class Prod_Opm_Basic_Gen : IProd_Opm_BasicFactroy
         if (!CheckNotNull)
             return Task.FromException<object>(new ArgumentNullException(null, nameof(CheckNotNull)));
 
-        return Connection.RunProtocalAsync(Param, FullProt.Idn, null, token, Array.Empty<object>());
+        return Connection.RunProtocalAsync(Param, FullProt.Idn, null, token);
     }
 
     public bool TryIdn(out object? result, out Exception? ex)
@@ -67,7 +67,7 @@ public class Prod_Opm_Basic_Gen : IProd_Opm_BasicFactroy
         }
 
 
-        return Connection.TryRunProtocalSerialDynamic((SerialConnParam)Param, FullProt.Idn, null, out result, out ex, Array.Empty<object>());
+        return Connection.TryRunProtocalSerialDynamic((SerialConnParam)Param, FullProt.Idn, null, out result, out ex);
     }
     #endregion
 
@@ -77,7 +77,7 @@ public class Prod_Opm_Basic_Gen : IProd_Opm_BasicFactroy
         if (!CheckNotNull)
             return Task.FromException<(string, string)?>(new ArgumentNullException(null, nameof(CheckNotNull)));
 
-        return Connection.RunProtocalGenAsync<(string, string)?>(Param, FullProt.GetVer, null, token, Array.Empty<object>());
+        return Connection.RunProtocalGenAsync<(string, string)?>(Param, FullProt.GetVer, null, token);
     }
     #endregion
 
@@ -87,7 +87,7 @@ public class Prod_Opm_Basic_Gen : IProd_Opm_BasicFactroy
         if (!CheckNotNull)
             return Task.FromException<bool>(new ArgumentNullException(null, nameof(CheckNotNull)));
 
-        return Connection.RunProtocalGenAsync<bool>(Param, FullProt.SetName, null, token, new object[] { name });
+        return Connection.RunProtocalGenAsync<bool>(Param, FullProt.SetName, null, token, name);
     }
     #endregion
 
@@ -97,7 +97,7 @@ public class Prod_Opm_Basic_Gen : IProd_Opm_BasicFactroy
         if (!CheckNotNull)
             return Task.FromException<bool>(new ArgumentNullException(null, nameof(CheckNotNull)));
 
-        return Connection.RunProtocalGenAsync<bool>(Param, FullProt.SetSn, null, token, new object[] { sn });
+        return Connection.RunProtocalGenAsync<bool>(Param, FullProt.SetSn, null, token, sn);
     }
     #endregion
 
@@ -107,7 +107,7 @@ public class Prod_Opm_Basic_Gen : IProd_Opm_BasicFactroy
         if (!CheckNotNull)
             return Task.FromException<int?>(new ArgumentNullException(null, nameof(CheckNotNull)));
 
-        return Connection.RunProtocalGenAsync<int?>(Param, FullProt.GetWavelength, null, token, Array.Empty<object>());
+        return Connection.RunProtocalGenAsync<int?>(Param, FullProt.GetWavelength, null, token);
     }
     #endregion
 
@@ -117,7 +117,7 @@ public class Prod_Opm_Basic_Gen : IProd_Opm_BasicFactroy
         if (!CheckNotNull)
             return Task.FromException<bool>(new ArgumentNullException(null, nameof(CheckNotNull)));
 
-        return Connection.RunProtocalGenAsync<bool>(Param, FullProt.SetWavelength, vp, token, new object[] { wave });
+        return Connection.RunProtocalGenAsync<bool>(Param, FullProt.SetWavelength, vp, token, wave);
     }
     #endregion
 
@@ -127,7 +127,7 @@ public class Prod_Opm_Basic_Gen : IProd_Opm_BasicFactroy
         if (!CheckNotNull)
             return Task.FromException<bool>(new ArgumentNullException(null, nameof(CheckNotNull)));
 
-        return Connection.RunProtocalGenAsync<bool>(Param, FullProt.WipeLinear, null, token, Array.Empty<object>());
+        return Connection.RunProtocalGenAsync<bool>(Param, FullProt.WipeLinear, null, token);
     }
     #endregion
 
@@ -137,7 +137,7 @@ public class Prod_Opm_Basic_Gen : IProd_Opm_BasicFactroy
         if (!CheckNotNull)
             return Task.FromException<bool>(new ArgumentNullException(null, nameof(CheckNotNull)));
 
-        return Connection.RunProtocalGenAsync<bool>(Param, FullProt.WipeRatio, null, token, Array.Empty<object>());
+        return Connection.RunProtocalGenAsync<bool>(Param, FullProt.WipeRatio, null, token);
     }
     #endregion
 
@@ -147,7 +147,7 @@ public class Prod_Opm_Basic_Gen : IProd_Opm_BasicFactroy
         if (!CheckNotNull)
             return Task.FromException<float?>(new ArgumentNullException(null, nameof(CheckNotNull)));
 
-        return Connection.RunProtocalGenAsync<float?>(Param, FullProt.GetPower, null, token, Array.Empty<object>());
+        return Connection.RunProtocalGenAsync<float?>(Param, FullProt.GetPower, null, token);
     }
 
     public async Task<float?> GetPowerAsync(int wave, VerifyParams? vp = null, CancellationToken token = default)
@@ -156,13 +156,12 @@ public class Prod_Opm_Basic_Gen : IProd_Opm_BasicFactroy
             throw new ArgumentNullException(null, nameof(CheckNotNull));
 
 
-        var f = await Connection.RunProtocalGenAsync<bool>(Param, FullProt.SetWavelength, vp, token, new object[] { wave });
-        if (!f)
+        if (!await Connection.RunProtocalGenAsync<bool>(Param, FullProt.SetWavelength, vp, token, wave))
             return null;
 
         await Task.Delay(1000);
 
-        return await Connection.RunProtocalGenAsync<float?>(Param, FullProt.GetPower, null, token, Array.Empty<object>());
+        return await Connection.RunProtocalGenAsync<float?>(Param, FullProt.GetPower, null, token);
     }
     #endregion
 
@@ -172,8 +171,7 @@ public class Prod_Opm_Basic_Gen : IProd_Opm_BasicFactroy
         if (!CheckNotNull)
             throw new ArgumentNullException(null, nameof(CheckNotNull));
 
-        var f = await Connection.RunProtocalGenAsync<bool>(Param, FullProt.EnterCalMode, null, token, Array.Empty<object>());
-        return f;
+        return await Connection.RunProtocalGenAsync<bool>(Param, FullProt.EnterCalMode, null, token);
     }
     #endregion
 
@@ -183,8 +181,7 @@ public class Prod_Opm_Basic_Gen : IProd_Opm_BasicFactroy
         if (!CheckNotNull)
             throw new ArgumentNullException(null, nameof(CheckNotNull));
 
-        var f = await Connection.RunProtocalGenAsync<bool>(Param, FullProt.SetLevel, null, token, new object[] { level });
-        return f;
+        return await Connection.RunProtocalGenAsync<bool>(Param, FullProt.SetLevel, null, token, level);
     }
     #endregion
 
@@ -206,10 +203,8 @@ public class Prod_Opm_Basic_Gen : IProd_Opm_BasicFactroy
             return false;
         };
 
-        var f = await Connection.RunProtocalGenAsync<bool>(Param, FullProt.SetLinear, vpLinear,
-           token, new object[] { point_1or2, power });
-
-        return f;
+        return await Connection.RunProtocalGenAsync<bool>(Param, FullProt.SetLinear, vpLinear,
+           token, point_1or2, power);
     }
     #endregion
 
@@ -221,16 +216,14 @@ public class Prod_Opm_Basic_Gen : IProd_Opm_BasicFactroy
 
         if (save)
         {
-            var f1 = await Connection.RunProtocalGenAsync<bool>(Param, FullProt.SaveCal, null, token, Array.Empty<object>());
-            if (!f1)
+            if (!await Connection.RunProtocalGenAsync<bool>(Param, FullProt.SaveCal, null, token))
                 return false;
 
 
             await Task.Delay(1000);
         }
 
-        var f = await Connection.RunProtocalGenAsync<bool>(Param, FullProt.ExitCalMode, null, token, Array.Empty<object>());
-        return f;
+        return await Connection.RunProtocalGenAsync<bool>(Param, FullProt.ExitCalMode, null, token);
     }
     #endregion
 
@@ -241,15 +234,12 @@ public class Prod_Opm_Basic_Gen : IProd_Opm_BasicFactroy
         if (!CheckNotNull)
             throw new ArgumentNullException(null, nameof(CheckNotNull));
 
-        var f1 = await Connection.RunProtocalGenAsync<bool>(Param, FullProt.SetWavelength, vp, token,
-            new object[] { wave });
-        if (!f1)
+        if (!await Connection.RunProtocalGenAsync<bool>(Param, FullProt.SetWavelength, vp, token, wave))
             return false;
 
         await Task.Delay(500);
 
-        var f = await Connection.RunProtocalGenAsync<bool>(Param, FullProt.EnterCalMode, null, token, Array.Empty<object>());
-        return f;
+        return await Connection.RunProtocalGenAsync<bool>(Param, FullProt.EnterCalMode, null, token);
     }
     #endregion
 
@@ -259,8 +249,7 @@ public class Prod_Opm_Basic_Gen : IProd_Opm_BasicFactroy
         if (!CheckNotNull)
             throw new ArgumentNullException(null, nameof(CheckNotNull));
 
-        var f1 = await Connection.RunProtocalGenAsync<bool>(Param, FullProt.SetLevel, null, token, new object[] { level });
-        if (!f1)
+        if (!await Connection.RunProtocalGenAsync<bool>(Param, FullProt.SetLevel, null, token, level))
             return false;
 
         VerifyParams vpLinear = (out ArgumentException? ex, object[] args) =>
@@ -275,9 +264,8 @@ public class Prod_Opm_Basic_Gen : IProd_Opm_BasicFactroy
             return false;
         };
 
-        var f = await Connection.RunProtocalGenAsync<bool>(Param, FullProt.SetLinear, vpLinear,
-            token, new object[] { point_1or2, power });
-        return f;
+        return await Connection.RunProtocalGenAsync<bool>(Param, FullProt.SetLinear, vpLinear,
+            token, point_1or2, power);
     }
     #endregion
 
@@ -287,15 +275,13 @@ public class Prod_Opm_Basic_Gen : IProd_Opm_BasicFactroy
         if (!CheckNotNull)
             throw new ArgumentNullException(null, nameof(CheckNotNull));
 
-        var f1 = await Connection.RunProtocalGenAsync<bool>(Param, FullProt.SaveCal, null, token, Array.Empty<object>());
-        if (!f1)
+        if (!await Connection.RunProtocalGenAsync<bool>(Param, FullProt.SaveCal, null, token))
             return false;
 
 
         await Task.Delay(500);
 
-        var f = await Connection.RunProtocalGenAsync<bool>(Param, FullProt.ExitCalMode, null, token, Array.Empty<object>());
-        return f;
+        return await Connection.RunProtocalGenAsync<bool>(Param, FullProt.ExitCalMode, null, token);
     }
     #endregion
 
@@ -316,16 +302,10 @@ public class Prod_Opm_Basic_Gen : IProd_Opm_BasicFactroy
             ex = new ArgumentException("args need 1 arg: ratio");
             return false;
         };
-        var f1 = await Connection.RunProtocalGenAsync<bool>(Param, FullProt.SetWavelength, vp, token,
-            new object[] { wave });
-
-        if (!f1)
+        if (!await Connection.RunProtocalGenAsync<bool>(Param, FullProt.SetWavelength, vp, token, wave))
             return false;
 
-        var f = await Connection.RunProtocalGenAsync<bool>(Param, FullProt.SetRatio, vp2, token,
-            new object[] { ratio });
-
-        return f;
+        return await Connection.RunProtocalGenAsync<bool>(Param, FullProt.SetRatio, vp2, token, ratio);
     }
 
     public async Task<bool> SetRatioAsync(float ratio, VerifyParams? vp = null, CancellationToken token = default)
@@ -344,9 +324,7 @@ public class Prod_Opm_Basic_Gen : IProd_Opm_BasicFactroy
             ex = new ArgumentException("args need 1 arg: ratio");
             return false;
         });
-        var f = await Connection.RunProtocalGenAsync<bool>(Param, FullProt.SetRatio, vp, token,
-            new object[] { ratio });
-        return f;
+        return await Connection.RunProtocalGenAsync<bool>(Param, FullProt.SetRatio, vp, token, ratio);
     }
     #endregion
 
@@ -376,7 +354,7 @@ public class Prod_Opm_Basic_Gen : IProd_Opm_BasicFactroy
         };
 
         return Connection.RunProtocalGenAsync<bool>(Param, FullProt.SetIso, vpIso,
-            token, new object[] { wave });
+            token, wave);
     }
     #endregion
 
@@ -386,7 +364,7 @@ public class Prod_Opm_Basic_Gen : IProd_Opm_BasicFactroy
         if (!CheckNotNull)
             return Task.FromException<bool>(new ArgumentNullException(null, nameof(CheckNotNull)));
 
-        return Connection.RunProtocalGenAsync<bool>(Param, FullProt.WipeHistory, null, token, Array.Empty<object>());
+        return Connection.RunProtocalGenAsync<bool>(Param, FullProt.WipeHistory, null, token);
     }
     #endregion
 
@@ -396,7 +374,7 @@ public class Prod_Opm_Basic_Gen : IProd_Opm_BasicFactroy
         if (!CheckNotNull)
             return Task.FromException<int?>(new ArgumentNullException(null, nameof(CheckNotNull)));
 
-        return Connection.RunProtocalGenAsync<int?>(Param, FullProt.GetHistoryCount, null, token, Array.Empty<object>());
+        return Connection.RunProtocalGenAsync<int?>(Param, FullProt.GetHistoryCount, null, token);
     }
     #endregion
 
@@ -419,7 +397,7 @@ public class Prod_Opm_Basic_Gen : IProd_Opm_BasicFactroy
         };
 
         return Connection.RunProtocalGenAsync<OpmRecord?>(Param, FullProt.GetHistory, vpHistory,
-             token, new object[] { hisId });
+             token, hisId);
     }
     #endregion
 
@@ -430,7 +408,7 @@ public class Prod_Opm_Basic_Gen : IProd_Opm_BasicFactroy
             return Task.FromException<bool>(new ArgumentNullException(null, nameof(CheckNotNull)));
 
         return Connection.RunProtocalGenAsync<bool>(Param, FullProt.TurnVfl,
-             null, token, new object[] { isOpen, freq });
+             null, token, isOpen, freq);
     }
     #endregion
 
@@ -441,7 +419,7 @@ public class Prod_Opm_Basic_Gen : IProd_Opm_BasicFactroy
             return Task.FromException<bool>(new ArgumentNullException(null, nameof(CheckNotNull)));
 
         return Connection.RunProtocalGenAsync<bool>(Param, FullProt.SetVflPower,
-             null, token, new object[] { targetValue });
+             null, token, targetValue);
     }
     #endregion
 
@@ -452,7 +430,7 @@ public class Prod_Opm_Basic_Gen : IProd_Opm_BasicFactroy
             return Task.FromException<bool>(new ArgumentNullException(null, nameof(CheckNotNull)));
 
         return Connection.RunProtocalGenAsync<bool>(Param, FullProt.CalVflPower,
-             null, token, new object[] { curValue });
+             null, token, curValue);
     }
     #endregion
 
@@ -470,7 +448,7 @@ public class Prod_Opm_Basic_Gen : IProd_Opm_BasicFactroy
         if (!CheckNotNull)
             return Task.FromException<bool>(new ArgumentNullException(null, nameof(CheckNotNull)));
 
-        return Connection.RunProtocalGenAsync<bool>(Param, FullProt.SetBTName, null, token, new object[] { name });
+        return Connection.RunProtocalGenAsync<bool>(Param, FullProt.SetBTName, null, token, name);
     }
     #endregion
 
@@ -480,8 +458,7 @@ public class Prod_Opm_Basic_Gen : IProd_Opm_BasicFactroy
         if (!CheckNotNull)
             return Task.FromException<bool>(new ArgumentNullException(null, nameof(CheckNotNull)));
 
-        return Connection.RunProtocalGenAsync<bool>(Param, FullProt.SetExtraWavelength, null, token
-            , new object[] { extraWave, isInsert });
+        return Connection.RunProtocalGenAsync<bool>(Param, FullProt.SetExtraWavelength, null, token, extraWave, isInsert);
     }
     #endregion
 
@@ -491,7 +468,7 @@ public class Prod_Opm_Basic_Gen : IProd_Opm_BasicFactroy
         if (!CheckNotNull)
             return Task.FromException<int[]?>(new ArgumentNullException(null, nameof(CheckNotNull)));
 
-        return Connection.RunProtocalGenAsync<int[]?>(Param, FullProt.GetExtraWavelengths, null, token, Array.Empty<object>());
+        return Connection.RunProtocalGenAsync<int[]?>(Param, FullProt.GetExtraWavelengths, null, token);
     }
     #endregion
 
