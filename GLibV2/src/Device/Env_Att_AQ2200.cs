@@ -98,7 +98,7 @@ public sealed class Env_Att_AQ2200 : IEnv_Att, IDevice
 
         var slot = extra_args.FirstOrDefault();
 
-        static bool VerifyFunc1(out ArgumentException? ex, object[] args)
+        static bool VerifyWaveFunc(out ArgumentException? ex, object[] args)
         {
             if (args.Length == 2
                 && args[0] is int slot and <= 9 and >= 1
@@ -112,7 +112,7 @@ public sealed class Env_Att_AQ2200 : IEnv_Att, IDevice
             return false;
         }
 
-        static bool VerifyFunc2(out ArgumentException? ex, object[] args)
+        static bool VerifyAttFunc(out ArgumentException? ex, object[] args)
         {
             if (args.Length == 2
                 && args[0] is int slot and <= 9 and >= 1
@@ -126,8 +126,8 @@ public sealed class Env_Att_AQ2200 : IEnv_Att, IDevice
             return false;
         }
 
-        var vpWave = new VerifyParams(VerifyFunc1);
-        var vpAtt = new VerifyParams(VerifyFunc2);
+        var vpWave = new VerifyParams(VerifyWaveFunc);
+        var vpAtt = new VerifyParams(VerifyAttFunc);
 
 
         if (!await Connection.RunProtocalGenAsync<bool>(Param!, AttProt.SetWavelength, vpWave, token, slot, wavelength))

@@ -16,7 +16,7 @@ public class Env_Att_WG3019 : Env_Att_WG3020
             throw new ArgumentNullException(null, nameof(CheckNotNull));
         }
 
-        static bool ceshi(out ArgumentException? ex, object[] args)
+        static bool VerifyFunc(out ArgumentException? ex, object[] args)
         {
             if (args.Length == 1 && args[0] is double attValue && attValue is >= 0 and <= 90)
             {
@@ -28,7 +28,7 @@ public class Env_Att_WG3019 : Env_Att_WG3020
             return false;
         }
 
-        var verifyParam = new VerifyParams(ceshi);
+        var verifyParam = new VerifyParams(VerifyFunc);
         return Connection.RunProtocalGenAsync<bool>(Param!, AttProt.SetAtt, verifyParam, token, attValue);
     }
 
