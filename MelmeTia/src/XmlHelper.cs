@@ -14,12 +14,12 @@ namespace MelmeTia
             FieldInfo[] fieldArr = typeof(T).GetFields();
             PropertyInfo[] propertyArr = typeof(T).GetProperties();
 
-            var barCodeAryOrdered = from x in tArray
+            var orderedItems = from x in tArray
                                     orderby x.GetHashCode() ascending
                                     select x;
 
             var xeleList = new List<XElement>();
-            foreach (var item in barCodeAryOrdered)
+            foreach (var item in orderedItems)
             {
                 var attrFields =
                     from field in fieldArr
@@ -37,9 +37,9 @@ namespace MelmeTia
 
                 xeleList.Add(xele);
             }
-            var xmlStudents = new XElement(typeof(T).Name, xeleList);
+            var xmlRoot = new XElement(typeof(T).Name, xeleList);
             Directory.CreateDirectory(Path.GetDirectoryName(filePath));
-            xmlStudents.Save(filePath);
+            xmlRoot.Save(filePath);
         }
 
         public static T[] ReadXML<T>() where T:BaseLinqXml
@@ -144,12 +144,12 @@ namespace MelmeTia
             FieldInfo[] fieldArr = typeof(T).GetFields();
             PropertyInfo[] propertyArr = typeof(T).GetProperties();
 
-            var barCodeAryOrdered = from x in tArray
+            var orderedItems = from x in tArray
                                     orderby x.GetHashCode() ascending
                                     select x;
 
             var xeleList = new List<XElement>();
-            foreach (var item in barCodeAryOrdered)
+            foreach (var item in orderedItems)
             {
                 var attrFields =
                     from field in fieldArr
@@ -167,9 +167,9 @@ namespace MelmeTia
 
                 xeleList.Add(xele);
             }
-            var xmlStudents = new XElement(typeof(T).Name, xeleList);
+            var xmlRoot = new XElement(typeof(T).Name, xeleList);
             Directory.CreateDirectory(Path.GetDirectoryName(filePath));
-            xmlStudents.Save(filePath);
+            xmlRoot.Save(filePath);
         }
 
         public static T[] Read<T>(String filename)
