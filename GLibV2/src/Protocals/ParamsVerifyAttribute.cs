@@ -41,7 +41,7 @@ public class ParamsVerifyAttribute : Attribute
                     result = false;
                 }
             }
-            else if (((dynamic)ar).GetType() != x) //类型不正确
+            else if (ar.GetType() != x) //类型不正确
             {
                 result = false;
             }
