@@ -19,7 +19,7 @@ public class Prot_ProdPon_Hex : IProt_ProdOpm_Pon, IProt_ProdCalEx
 {
     public const byte Head = 0xA5;
 
-    public static readonly TimeSpan Timeout = TimeSpan.FromSeconds(2);
+    public static readonly TimeSpan Timeout = AsciiLine.Timeout;
 
     public Prot_ProdPon_Hex()
     {
@@ -49,7 +49,7 @@ public class Prot_ProdPon_Hex : IProt_ProdOpm_Pon, IProt_ProdCalEx
             Enumerable.Range(0, p[6]).Select(i => new OpmRecord(BinaryPrimitives.ReadUInt16BigEndian(p.AsSpan(7 + i * 6)), F32(p, 9 + i * 6))).ToArray(),
             new DateTime(2000 + p[0], p[1], p[2], p[3], p[4], p[5])));
         GetThresholdSet = Ask<(int Wavelength, ThresholdRecord Record)[]?>(nameof(GetThresholdSet), 0x22, a => new[] { Convert.ToByte(a[0]) },
-            p => Enumerable.Range(0, p[0]).Select(i => (BinaryPrimitives.ReadUInt16BigEndian(p.AsSpan(1 + i * 10)) + 0, Threshold(p, 3 + i * 10))).ToArray());
+            p => Enumerable.Range(0, p[0]).Select(i => ((int)BinaryPrimitives.ReadUInt16BigEndian(p.AsSpan(1 + i * 10)), Threshold(p, 3 + i * 10))).ToArray());
         SetThresholdSet = Set(nameof(SetThresholdSet), 0x23, a => a[1] is (int Wavelength, ThresholdRecord Record)[] set
             ? Cat(new[] { Convert.ToByte(a[0]), (byte)set.Length }, Cat(set.Select(t => Cat(U16(t.Wavelength), Threshold(t.Record))).ToArray()))
             : throw new ArgumentException("args[1] is (int, ThresholdRecord)[]"));
